@@ -1,11 +1,8 @@
 using DalsaRen.Application;
-using DalsaRen.Application.Events;
 using DalsaRen.Application.Characters;
-using DalsaRen.Application.Spatial;
 using DalsaRen.Application.State;
 using DalsaRen.Core.Characters;
 using DalsaRen.Core.Spatial;
-using DalsaRen.Settings;
 using DalsaRen.Tabletop;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -2,7 +2,6 @@ using System;
 using DalsaRen.Application;
 using DalsaRen.Application.Characters;
 using DalsaRen.Application.Commands;
-using DalsaRen.Application.Spatial;
 using DalsaRen.Application.State;
 using DalsaRen.Core.Characters;
 using DalsaRen.Core.Spatial;

@@ -112,11 +112,11 @@ namespace DalsaRen.Application.Characters
             context.RequireGameMaster();CharacterOperations.Reason(_reason);var entity=CharacterOperations.Require(context,_id);var d=entity.Character;CharacterRules.ValidateTethers(_tethers,d.Catalog);
             // Compares the whole tether list in order, so reordering alone counts as a change.
             bool descriptors=string.Join("|",d.Tethers.Select(t=>t.Id+":"+t.Kind+":"+t.Subject+":"+t.Direction+":"+t.Rank))!=string.Join("|",_tethers.Select(t=>t.Id+":"+t.Kind+":"+t.Subject+":"+t.Direction+":"+t.Rank));
-            // Only Heart-ranked tethers are compared here, and only by Id, Subject and Direction.
-            bool heart=string.Join("|",d.Tethers.Where(t=>t.Rank==SoulRank.Heart).Select(t=>t.Id+":"+t.Subject+":"+t.Direction))!=string.Join("|",_tethers.Where(t=>t.Rank==SoulRank.Heart).Select(t=>t.Id+":"+t.Subject+":"+t.Direction));
+            // Only Defining-ranked tethers are compared here, and only by Id, Subject and Direction.
+            bool heart=string.Join("|",d.Tethers.Where(t=>t.Rank==SoulRank.Defining).Select(t=>t.Id+":"+t.Subject+":"+t.Direction))!=string.Join("|",_tethers.Where(t=>t.Rank==SoulRank.Defining).Select(t=>t.Id+":"+t.Subject+":"+t.Direction));
             d.Tethers=PlayspaceCodec.Copy(_tethers);d.Passions=PlayspaceCodec.Copy(_passions);d.Journal.Add((_calibration?"Calibration: ":"GM soul adjudication: ")+_reason);
             // A calibration never queues a ruling. Otherwise a ruling is queued only when some
-            // descriptor changed, and it also asks for the XP review when a Heart tether changed.
+            // descriptor changed, and it also asks for the XP review when a Defining tether changed.
             if(!_calibration&&descriptors)d.PendingAdjudications.Add("Soul transition: confirm applicable WP cost"+(heart?" and Character-Defining Moment XP":"")+" / "+_reason);
             CharacterOperations.ValidateAndProject(context,entity);context.Emit("soul_adjudicated",_id+"; calibration="+_calibration+"; "+_reason);
         }
@@ -202,9 +202,9 @@ namespace DalsaRen.Application.Characters
             var entity=new EntityState{Id="hero-"+Guid.NewGuid().ToString("N"),ControllerId="player",Character=new CharacterData{Catalog=PlayspaceCodec.Copy(catalog),Name="Demo hero",AncestryId="demo.human",ClassId="demo.guardian",BackgroundId="demo.traveler",Recoveries=catalog.Value("demo_recoveries")}};
             foreach(var id in ResolutionRules.AttributeIds)entity.Attributes[id]="journeyman";
             foreach(var id in rules.Skills.Keys)entity.Skills[id]="apprentice";foreach(var id in new[] {"melee","athletics","insight"})entity.Skills[id]="expert";
-            entity.Character.Tethers.Add(new Tether{Id="home",Kind="Attachment",Subject="My home",Direction="Protect",Rank=SoulRank.Heart});
-            entity.Character.Tethers.Add(new Tether{Id="truth",Kind="Conviction",Subject="Truth",Direction="Preserve",Rank=SoulRank.Soul});
-            entity.Character.Tethers.Add(new Tether{Id="craft",Kind="Conviction",Subject="Master my craft",Direction="Achieve",Rank=SoulRank.Mind});
+            entity.Character.Tethers.Add(new Tether{Id="home",Kind="Attachment",Subject="My home",Direction="Protect",Rank=SoulRank.Defining});
+            entity.Character.Tethers.Add(new Tether{Id="truth",Kind="Conviction",Subject="Truth",Direction="Preserve",Rank=SoulRank.Major});
+            entity.Character.Tethers.Add(new Tether{Id="craft",Kind="Conviction",Subject="Master my craft",Direction="Achieve",Rank=SoulRank.Minor});
             foreach(var id in new[]{"demo.sword","demo.spear","demo.leather","demo.shield"})entity.Character.Items.Add(new CharacterItem{Id=id,DefinitionId=id,Equipped=id!="demo.spear"});
             entity.Character.Choices.AddRange(new[]{"demo.feat.1","demo.perk.1"});var view=CharacterRules.Derive(entity.Character,entity.Attributes,rules);
             // Set after deriving so the hero starts with full HP and Willpower.

@@ -100,7 +100,7 @@ namespace DalsaRen.Application.Commands
         private readonly double _facing;
         private readonly MovementKind _kind;
 
-        public MoveEntityCommand(string id, IEnumerable<GridPoint> path, double facing, MovementKind kind = MovementKind.Walk, string reason = null)
+        public MoveEntityCommand(string id, IEnumerable<GridPoint> path, double facing, MovementKind kind = MovementKind.Ordinary, string reason = null)
         {
             _id = id;
             // The path is copied into an array, and a null path stays null.
@@ -115,7 +115,7 @@ namespace DalsaRen.Application.Commands
             var entity = context.ControlledEntity(_id);
             CommandContext.Require(context.State.Board != null && entity.Spatial != null, "not_placed", "Entity is not placed on a board.");
             // Core Rules: Availability and Movement Restrictions/Movement and Relative Plane
-            if (_kind == MovementKind.GmPlacement)
+            if (_kind == MovementKind.GameMasterPlacement)
             {
                 context.RequireGameMaster();
                 CommandContext.Require(!string.IsNullOrWhiteSpace(_reason), "reason_required", "GM placement requires a reason.");

@@ -9,6 +9,9 @@ namespace DalsaRen.Application.Commands
     public interface IPermissionPolicy
     {
         bool IsGameMaster(string actorId);
+        /// <summary>
+        /// Control is decided per entity, so one actor may control some tokens but not others.
+        /// </summary>
         bool CanControl(string actorId, EntityState entity);
     }
 }

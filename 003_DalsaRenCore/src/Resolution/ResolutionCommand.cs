@@ -1,6 +1,6 @@
 namespace DalsaRen.Core.Resolution
 {
-    public enum ModifierType { Item, Status, Circumstance }
+    public enum ModifierType { Item, Status, Circumstance, Attribute }
     /// <summary>
     /// Values start at 1, so a default zero is not a defined tier.
     /// </summary>

@@ -4,5 +4,5 @@ namespace DalsaRen.Core.Spatial
     /// Front is declared first, so it is the default value.
     /// </summary>
     public enum FacingArc { Front, LeftFlank, Rear, RightFlank }
-    public enum MovementKind { Ordinary, Shift, JumpFlight, GameMasterPlacement }
+    public enum MovementKind { Ordinary, Shift, JumpFlight, GameMasterPlacement, Crawl, Slithering, Rotate, Elevation }
 }
