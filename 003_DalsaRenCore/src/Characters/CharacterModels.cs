@@ -163,5 +163,46 @@ namespace DalsaRen.Core.Characters
                     !System.Enum.IsDefined(typeof(SoulRank), t.Rank)) throw new System.ArgumentException("Complete each Tether's kind, subject, direction and rank.");
             }
         }
+        /// <summary>
+        /// Throws ArgumentException at the first broken rule. creation adds the builder's level-1
+        /// rules: each die costs its index in the ladder from d4 up, within the demo step budgets.
+        /// </summary>
+        public static void Validate(CharacterData c, IDictionary<string, string> attributes, IDictionary<string, string> skills, ResolutionRules rules, bool creation)
+        {
+            var catalog = c?.Catalog ?? throw new System.ArgumentException("A character with its definition catalog is required.");
+            if (string.IsNullOrWhiteSpace(c.Name)) throw new System.ArgumentException("Name the character.");
+            if (c.Level < 1 || c.Level > catalog.Value("level_cap")) throw new System.ArgumentException("Level must be 1.." + catalog.Value("level_cap") + ".");
+            if (creation && c.Level != 1) throw new System.ArgumentException("A new character starts at level 1.");
+            catalog.Get(c.AncestryId, "ancestry"); catalog.Get(c.ClassId, "class"); catalog.Get(c.BackgroundId, "background");
+            if (attributes == null || skills == null || ResolutionRules.AttributeIds.Any(id => !attributes.ContainsKey(id)) || rules.Skills.Keys.Any(id => !skills.ContainsKey(id)))
+                throw new System.ArgumentException("Rate all four attributes and every skill.");
+            var ladder = Ladder(rules);
+            foreach (var pair in attributes.Concat(skills))
+            {
+                var die = ladder.FirstOrDefault(d => d.Id == pair.Value) ?? throw new System.ArgumentException("Unknown die for " + pair.Key + ": " + pair.Value);
+                if (die.Sides > catalog.Cap(c.Level)) throw new System.ArgumentException(pair.Key + " cannot exceed d" + catalog.Cap(c.Level) + " at level " + c.Level + ".");
+            }
+            ValidateTethers(c.Tethers, catalog);
+            if (c.Passions.Any(p => p == null || string.IsNullOrWhiteSpace(p.Id) || string.IsNullOrWhiteSpace(p.Urge) || !System.Enum.IsDefined(typeof(SoulRank), p.Rank)) ||
+                c.Passions.Select(p => p.Id).Distinct().Count() != c.Passions.Count) throw new System.ArgumentException("Passions require unique IDs, an urge and a rank.");
+            // Get throws for an item or choice missing from the catalog.
+            foreach (var id in c.Items.Select(i => i.DefinitionId).Concat(c.Choices)) catalog.Get(id);
+            if (c.Items.Select(i => i.Id).Distinct().Count() != c.Items.Count) throw new System.ArgumentException("Item IDs must be unique.");
+            var slots = c.Items.Where(i => i.Equipped).Select(i => catalog.Get(i.DefinitionId).Slot).Where(s => !string.IsNullOrEmpty(s)).ToList();
+            if (slots.Distinct().Count() != slots.Count) throw new System.ArgumentException("Two equipped items share a slot.");
+            var maximumHp = Derive(c, attributes, rules).MaximumHp;
+            if (c.Hp < 0 || c.Hp > maximumHp) throw new System.ArgumentException("HP must be 0.." + maximumHp + ".");
+            if (c.Willpower < 0 || c.Willpower > catalog.Value("wp_cap")) throw new System.ArgumentException("Willpower must be 0.." + catalog.Value("wp_cap") + ".");
+            if (c.Recoveries < 0) throw new System.ArgumentException("Recoveries cannot be negative.");
+            if (!creation) return;
+            var steps = ladder.Where(d => d.Sides >= 4).ToArray();
+            foreach (var (ranks, kind) in new[] { (attributes, "attribute"), (skills, "skill") })
+            {
+                int used = ranks.Sum(p => System.Array.FindIndex(steps, d => d.Id == p.Value)), budget = catalog.Value("demo_" + kind + "_steps");
+                if (used > budget) throw new System.ArgumentException("Starting " + kind + " dice use " + used + " of " + budget + " steps.");
+            }
+            foreach (var kind in new[] { "class_feat", "ancestry_perk" })
+                if (c.Choices.Count(id => catalog.Get(id).Kind == kind) != 1) throw new System.ArgumentException("Choose one " + kind.Replace('_', ' ') + ".");
+        }
     }
 }
