@@ -88,7 +88,7 @@ public sealed class CharacterBuilder : MonoBehaviour {
  public void Render(){ if(_draft==null)return;
   // Destroy is deferred to frame end, so deactivating first drops old rows from layout at once.
   foreach(Transform child in Rows){child.gameObject.SetActive(false);Destroy(child.gameObject);}
-  Title.text="Character Builder / "+Stages[_stage];Back.interactable=_stage>0;Next.interactable=_stage<6; Next.gameObject.SetActive(_stage<6);Next.GetComponentInChildren<Text>().text=_stage<6?"Next: "+Stages[_stage+1]:"Review";Commit.gameObject.SetActive(_stage==6);_group=null;
+  Title.text="Character Builder / "+Stages[_stage];Back.interactable=_stage>0;Next.interactable=_stage<6; Next.gameObject.SetActive(_stage<6);Next.GetComponentInChildren<Text>(true).text=_stage<6?"Next: "+Stages[_stage+1]:"Review";Commit.gameObject.SetActive(_stage==6);_group=null;
   var character=_draft.Character;
   if(_stage==0){Row("Name").Bind("Name",character.Name,v=>{character.Name=v;Validate();});
    Definition("ancestry",character.AncestryId,v=>character.AncestryId=v);Definition("background",character.BackgroundId,v=>character.BackgroundId=v);}

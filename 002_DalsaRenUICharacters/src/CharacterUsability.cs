@@ -75,7 +75,7 @@ namespace DalsaRen.UI.Characters
             _app.NewCharacter.gameObject.SetActive(_page=="library" || _page=="builder" || _app.Builder.HasDraft);
             _app.SheetButton.interactable = selected; _app.SaveButton.gameObject.SetActive(selected && _page != "builder"); _app.QuickButton.gameObject.SetActive(_page == "board");
             if (_app.Tabletop != null) _app.Tabletop.OpenTabletop.interactable = selected;
-            _app.NewCharacter.GetComponentInChildren<Text>().text = _app.Builder.HasDraft ? "Resume draft" : "Create character";
+            _app.NewCharacter.GetComponentInChildren<Text>(true).text = _app.Builder.HasDraft ? "Resume draft" : "Create character";
             // Rewind is GM-only and enabled only after the first history entry.
             _app.RewindButton.gameObject.SetActive(_app.Actor == "gm"); _app.RewindButton.interactable = _app.Session.HistoryIndex > 0;
             // For example, saved at revision 12 with the session now at 13 shows the session-copy

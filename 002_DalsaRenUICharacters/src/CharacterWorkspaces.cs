@@ -99,7 +99,7 @@ namespace DalsaRen.UI.Characters
             Stages[0].transform.parent.gameObject.SetActive(page == "builder");
             SheetContext.SetActive(page == "sheet");
             _app.NewCharacter.gameObject.SetActive(page == "library");
-            _app.NewCharacter.GetComponentInChildren<Text>().text = _app.Builder.HasDraft ? "Resume draft" : "Create character";
+            _app.NewCharacter.GetComponentInChildren<Text>(true).text = _app.Builder.HasDraft ? "Resume draft" : "Create character";
             _app.SaveButton.gameObject.SetActive(page == "sheet" && _app.Selected != null);
             _app.SheetButton.gameObject.SetActive(page == "board");
             _app.QuickButton.gameObject.SetActive(page == "board");
@@ -216,7 +216,7 @@ namespace DalsaRen.UI.Characters
 
         private void ImportFile()
         {
-            var selected = new WindowsSceneFilePicker().Select(Application.persistentDataPath, false, ".rileycharacter");
+            var selected = new WindowsSceneFilePicker().Select(UnityEngine.Application.persistentDataPath, false, ".rileycharacter");
             if (selected == null) return;
             var document = _app.Library.Read(selected, _app.Rules);
             _app.Library.Save(document, _app.Rules);
@@ -229,7 +229,7 @@ namespace DalsaRen.UI.Characters
         private void ExportDocument(CharacterDocument doc)
         {
             if (doc == null || doc.Entity == null) throw new ArgumentException("Choose a character first.");
-            var selected = new WindowsSceneFilePicker().Select(Application.persistentDataPath, true, ".rileycharacter");
+            var selected = new WindowsSceneFilePicker().Select(UnityEngine.Application.persistentDataPath, true, ".rileycharacter");
             if (selected == null) return;
             // The document is saved first so that the file copied below holds its current state.
             _app.Library.Save(doc, _app.Rules);

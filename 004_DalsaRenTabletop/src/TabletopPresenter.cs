@@ -227,7 +227,7 @@ namespace DalsaRen.Tabletop
             var radius = body.Profile.Footprint.WidthFeet / 2f + 1;
             // Sin for x and cos for y measure angles clockwise from +Y, matching facing. The lines
             // mark the ±90° and ±135° arc boundaries.
-            foreach (var degreeOffset in new[] { -135f, -90f, 90f, 135f }) { var line = Instantiate(_arcPrefab, _overlayRoot); _overlays.Add(line.gameObject); var angle = (degreeOffset + (float)body.FacingDegrees) * Mathf.Deg2Rad; line.positionCount = 2; line.SetPositions(new[] { new Vector3(anchor.X, anchor.Y, -0.3f), new Vector3(anchor.X + Mathf.Sin(angle) * radius, anchor.Y + Mathf.Cos(angle) * radius, -0.3f) }); }
+            foreach (var degreeOffset in new[] { -135f, -90f, 90f, 135f }) { var line = Instantiate(_arcPrefab, _overlayRoot); _overlays.Add(line.gameObject); var angle = (degreeOffset + (float)body.FacingDegrees) * Mathf.Deg2Rad; line.positionCount = 2; line.SetPositions(new[] { new Vector3((float)anchor.X, (float)anchor.Y, -0.3f), new Vector3((float)anchor.X + Mathf.Sin(angle) * radius, (float)anchor.Y + Mathf.Cos(angle) * radius, -0.3f) }); }
             // Each ring is four 90° corner sweeps of 13 points in 7.5° steps, 52 points in all.
             // Corner c must be the one whose outward quarter starts at -180 + 90c degrees. Facing
             // is subtracted because cos/sin here run counter-clockwise from +X.

@@ -23,7 +23,7 @@ namespace DalsaRen.Tabletop
             if (sprite != null) _art.sprite = sprite;
             artwork = artwork ?? new ArtworkTransform(); EntityId = id; name = id;
             var anchor = SpatialGeometry.Anchor(body); var size = body.Profile.Footprint;
-            transform.position = new Vector3(anchor.X, anchor.Y, 0);
+            transform.position = new Vector3((float)anchor.X, (float)anchor.Y, 0);
             // Negated because Unity's z rotation is counter-clockwise, while facing turns
             // clockwise.
             transform.rotation = Quaternion.Euler(0, 0, (float)-body.FacingDegrees);
@@ -35,7 +35,7 @@ namespace DalsaRen.Tabletop
             // by 0.5.
             _artRoot.localScale = new Vector3(size.WidthFeet / _art.sprite.bounds.size.x * (float)artwork.ScaleX, size.LengthFeet / _art.sprite.bounds.size.y * (float)artwork.ScaleY, 1);
             var corners = SpatialGeometry.Corners(body);
-            _footprint.positionCount = 4; for (var i = 0; i < 4; i++) _footprint.SetPosition(i, new Vector3(corners[i].X, corners[i].Y, -0.1f));
+            _footprint.positionCount = 4; for (var i = 0; i < 4; i++) _footprint.SetPosition(i, new Vector3((float)corners[i].X, (float)corners[i].Y, -0.1f));
             _facing.positionCount = 3; var half = size.WidthFeet / 2f;
             // The chevron tip sits at local +Y on the front edge, half the width out.
             _facing.SetPositions(new[] { new Vector3(-0.35f, half - 0.3f, -0.2f), new Vector3(0, half, -0.2f), new Vector3(0.35f, half - 0.3f, -0.2f) });
