@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using DalsaRen.Tabletop;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -60,12 +61,15 @@ namespace DalsaRen.Host
         /// <summary>
         /// With a text to follow, the label is the longest run of leading words naming a usable
         /// control and the words after it are the text; otherwise all the words are the label.
+        /// "SCOPE/LABEL" names the control whose row or group (a text beside it or beside one of
+        /// its parents) starts with SCOPE, e.g. "wp/+1 (GM)" or "Passion / Minor/Rank".
         /// </summary>
         private void Control<T>(string[] words, bool text, string kind, Action<T, string> act) where T : Selectable
         {
             for (var n = words.Length; n > (text ? 0 : words.Length - 1); n--)
             {
-                var label = string.Join(" ", words.Take(n)); var control = _root.GetComponentsInChildren<T>().FirstOrDefault(c => Visible(c) && c.interactable && (Same(c.name, label) || Same(LabelOf(c), label)));
+                var label = string.Join(" ", words.Take(n)); var controls = _root.GetComponentsInChildren<T>().Where(c => Visible(c) && c.interactable).ToArray();
+                var control = controls.FirstOrDefault(c => Named(c, label)) ?? Enumerable.Range(1, label.Length - 1).Where(i => label[i] == '/').Select(i => controls.FirstOrDefault(c => Named(c, label.Substring(i + 1).Trim()) && Within(c, label.Substring(0, i).Trim()))).FirstOrDefault(c => c != null);
                 if (control != null) { act(control, string.Join(" ", words.Skip(n))); return; }
             }
             Print("No " + kind + " '" + string.Join(" ", words) + "' here. Type show to see the controls.");
@@ -97,13 +101,13 @@ namespace DalsaRen.Host
         }
         private static ButtonControl Key(string name) { UnityEngine.InputSystem.Key key; if (!Enum.TryParse(name, true, out key)) throw new ArgumentException("Unknown key " + name + "."); return Keyboard.current[key]; }
 
-        /// <summary>Prints every visible text, input (label: value), choice and button, in hierarchy order, skipping empty ones.</summary>
+        /// <summary>Prints every visible text, input (label: value), choice and button, in hierarchy order, skipping empty texts and choices.</summary>
         private void Show(Transform node)
         {
             if (!node.gameObject.activeInHierarchy || node.GetComponent<Canvas>() != null && !node.GetComponent<Canvas>().enabled) return;
             var button = node.GetComponent<Button>(); var field = node.GetComponent<InputField>(); var dropdown = node.GetComponent<Dropdown>(); var toggle = node.GetComponent<Toggle>(); var text = node.GetComponent<Text>();
             if (button != null) Print("[" + LabelOf(button) + "]" + (button.interactable ? "" : " (unavailable)"));
-            else if (field != null) { if (field.text.Length > 0) Print(LabelOf(field) + ": " + field.text); }
+            else if (field != null) Print(LabelOf(field) + ": " + field.text);
             else if (dropdown != null) { if (dropdown.options.Count > 0) Print(LabelOf(dropdown) + ": " + dropdown.options[dropdown.value].text + "  (" + string.Join(" | ", dropdown.options.Select(o => o.text)) + ")"); }
             else if (toggle != null) Print(LabelOf(toggle) + ": " + (toggle.isOn ? "on" : "off"));
             else { if (text != null && text.enabled && text.text.Length > 0 && !IsLabel(text)) Print(text.text); foreach (Transform child in node) Show(child); }
@@ -112,6 +116,13 @@ namespace DalsaRen.Host
         /// <summary>The board is not drawn here, so show names the part of it the board camera frames.</summary>
         private void View() { var camera = Camera(); if (camera != null && camera.gameObject.activeInHierarchy) Print(string.Format(CultureInfo.InvariantCulture, "Board view: centre {0:0.##}, {1:0.##} ft; {2:0.##} ft tall", camera.transform.position.x, camera.transform.position.y, camera.orthographicSize * 2)); }
         private Camera Camera() { var input = _root.GetComponentInChildren<TabletopInput>(); return input == null ? null : input.BoardCamera; }
+        /// <summary>A control is named by its object name, its label, or the label's lead: the words before " /", ";", ":", " (" or " —".</summary>
+        private static bool Named(Component control, string label) { var caption = LabelOf(control); return Same(control.name, label) || Same(caption, label) || Same(Regex.Split(caption, @" /|[;:]| \(| —")[0], label); }
+        private static bool Within(Component control, string scope)
+        {
+            for (var node = control.transform.parent; node != null; node = node.parent) foreach (Transform child in node) { var text = child.GetComponent<Text>(); if (text != null && child.GetComponent<Selectable>() == null && text.text.StartsWith(scope, StringComparison.OrdinalIgnoreCase)) return true; }
+            return false;
+        }
         private static bool Same(string a, string b) { return string.Equals(a?.Trim(), b, StringComparison.OrdinalIgnoreCase); }
         /// <summary>A control is shown only while its object is active and no Canvas above it is disabled.</summary>
         private static bool Visible(Component control) { if (!control.gameObject.activeInHierarchy) return false; for (var node = control.transform; node != null; node = node.parent) { var canvas = node.GetComponent<Canvas>(); if (canvas != null && !canvas.enabled) return false; } return true; }
@@ -122,7 +133,7 @@ namespace DalsaRen.Host
             if (!(control is Button) && control.transform.parent != null) foreach (Transform sibling in control.transform.parent) { var label = sibling.GetComponent<Text>(); if (label != null && sibling.GetComponent<Selectable>() == null) return label.text; }
             return control.name;
         }
-        /// <summary>A Text beside an input, choice or toggle is its label, shown with it.</summary>
-        private static bool IsLabel(Text text) { if (text.transform.parent == null) return false; foreach (Transform sibling in text.transform.parent) if (sibling.GetComponent<InputField>() != null || sibling.GetComponent<Dropdown>() != null || sibling.GetComponent<Toggle>() != null) return true; return false; }
+        /// <summary>A Text beside a shown input, choice or toggle is its label, shown with it.</summary>
+        private static bool IsLabel(Text text) { if (text.transform.parent == null) return false; foreach (Transform sibling in text.transform.parent) if (sibling.gameObject.activeSelf && (sibling.GetComponent<InputField>() != null || sibling.GetComponent<Dropdown>() != null || sibling.GetComponent<Toggle>() != null)) return true; return false; }
     }
 }

@@ -1,19 +1,15 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Json;
 using DalsaRen.Core.Characters;
 using DalsaRen.Core.Configuration;
+using DalsaRen.Tabletop;
 
 namespace DalsaRen.Tests
 {
-    /// <summary>The demo rules and catalog the program ships, as the tests read them.</summary>
+    /// <summary>The demo rules the tabletop fixture holds and the catalog the program ships.</summary>
     public static class Demo
     {
-        public static ResolutionRules Rules() => new ResolutionRules("demo-1", "demo-fingerprint", 1, 10, 5, 1, 1,
-            new[] { new DiceRank("novice", 4, 0), new DiceRank("apprentice", 6, 1), new DiceRank("journeyman", 8, 2), new DiceRank("expert", 10, 3), new DiceRank("master", 12, 4) },
-            new[] { new SkillDefinition("melee", "might"), new SkillDefinition("athletics", "might"), new SkillDefinition("ranged", "finesse"), new SkillDefinition("stealth", "finesse"),
-                new SkillDefinition("medicine", "wits"), new SkillDefinition("lore", "wits"), new SkillDefinition("insight", "empathy"), new SkillDefinition("persuasion", "empathy") },
-            new[] { 12 }, new[] { 1 }, new Dictionary<string, string> { ["rules"] = "demo" });
+        public static ResolutionRules Rules() => TabletopFixture.Rules;
 
         public static CharacterCatalog Catalog()
         {
