@@ -228,15 +228,15 @@ namespace DalsaRen.UI.Characters
                         Row("Integration").Bind("Create a lasting Tether one rank below this Passion; cost " + character.Catalog.Value("tether_transition_wp_cost") + " WP.", null, null, null, 0, null, "Integrate", () => _app.SoulEditor.Begin("integrate", passion.Id));
                     // Every soul edit sends the full Tethers and Passions lists after changing the
                     // local objects in place.
-                    Row("Passion wording").Bind("Update urge (GM narrative approval)", passion.Urge, v => { passion.Urge = v; Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text, false)); }, null, 0, null, "Resolve / remove", () => { character.Passions.Remove(passion); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text, false)); });
+                    Row("Passion wording").Bind("Update urge (GM narrative approval)", passion.Urge, v => { passion.Urge = v; Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text)); }, null, 0, null, "Resolve / remove", () => { character.Passions.Remove(passion); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text)); });
                     // The dropdown index is the rank value minus one. This assumes Minor, Major
                     // and Defining are 1, 2 and 3.
-                    Row("Passion rank").Bind("Rank (GM narrative approval)", null, null, new[] { "Minor", "Major", "Defining" }, (int)passion.Rank - 1, i => { passion.Rank = (SoulRank)(i + 1); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text, false)); });
+                    Row("Passion rank").Bind("Rank (GM narrative approval)", null, null, new[] { "Minor", "Major", "Defining" }, (int)passion.Rank - 1, i => { passion.Rank = (SoulRank)(i + 1); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text)); });
                 }
                 // _group is cleared so this row goes under Rows and not inside the last Passion
                 // group. Whitespace-only input is ignored. New Passions always start at Minor with
                 // a GUID-based id.
-                _group = null; Row("New Passion").Bind("Describe a new urge; approval reason is required below.", "", v => { if (!string.IsNullOrWhiteSpace(v)) { character.Passions.Add(new Passion { Id = "passion-" + Guid.NewGuid().ToString("N"), Urge = v, Rank = SoulRank.Minor }); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text, false)); } });
+                _group = null; Row("New Passion").Bind("Describe a new urge; approval reason is required below.", "", v => { if (!string.IsNullOrWhiteSpace(v)) { character.Passions.Add(new Passion { Id = "passion-" + Guid.NewGuid().ToString("N"), Urge = v, Rank = SoulRank.Minor }); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text)); } });
                 foreach (var entry in character.Journal) Row(entry);
             }
             if (_tab == 5)

@@ -106,7 +106,7 @@ namespace DalsaRen.Application.Characters
     public sealed class UpdateCharacterSoulCommand:IGameCommand
     {
         readonly string _id;readonly string _reason;readonly List<Tether> _tethers;readonly List<Passion> _passions;readonly bool _calibration;
-        public UpdateCharacterSoulCommand(string id,List<Tether> tethers,List<Passion> passions,string reason,bool calibration){_id=id;_tethers=PlayspaceCodec.Copy(tethers);_passions=PlayspaceCodec.Copy(passions);_reason=reason;_calibration=calibration;}
+        public UpdateCharacterSoulCommand(string id,List<Tether> tethers,List<Passion> passions,string reason,bool calibration=false){_id=id;_tethers=PlayspaceCodec.Copy(tethers);_passions=PlayspaceCodec.Copy(passions);_reason=reason;_calibration=calibration;}
         public void Apply(CommandContext context)
         {
             context.RequireGameMaster();CharacterOperations.Reason(_reason);var entity=CharacterOperations.Require(context,_id);var d=entity.Character;CharacterRules.ValidateTethers(_tethers,d.Catalog);
