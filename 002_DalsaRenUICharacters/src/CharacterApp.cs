@@ -120,7 +120,7 @@ namespace DalsaRen.UI.Characters
         /// <summary>Steps back one recorded change; the tabletop bridge picks up the new revision.</summary>
         private void Rewind()
         {
-            var outcome = Session.Rewind(Actor, Session.Revision, Math.Max(0, Session.HistoryIndex - 1), "GM rewind from the character screens");
+            var outcome = Session.Rewind(Actor, Session.Revision, Session.HistoryIndex - 1, "GM rewind from the character screens");
             Notify(outcome.Accepted ? "Rewound one recorded change." : outcome.Message); Refresh();
         }
     }

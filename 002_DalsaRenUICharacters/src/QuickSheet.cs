@@ -42,9 +42,9 @@ namespace DalsaRen.UI.Characters
             var entity = _app.Selected;
             if (entity == null) return;
             var c = entity.Character; var view = CharacterRules.Derive(c, entity.Attributes, _app.Rules);
-            foreach (var id in _preferences.Order.ToArray())
+            for (var index = 0; index < _preferences.Order.Count; index++)
             {
-                var section = Instantiate(SectionPrefab, Sections); var collapsed = _preferences.Collapsed.Contains(id);
+                var id = _preferences.Order[index]; var section = Instantiate(SectionPrefab, Sections); var collapsed = _preferences.Collapsed.Contains(id);
                 section.Title.text = id.ToUpperInvariant();
                 section.Body.gameObject.SetActive(!collapsed);
                 section.Body.text =
@@ -55,7 +55,6 @@ namespace DalsaRen.UI.Characters
                     id == "skills" ? string.Join("\n", entity.Skills.Select(s => s.Key + "  d" + _app.Rules.GetDie(s.Value).Sides)) :
                     id == "passions" ? (c.Passions.Count == 0 ? "No active Passions" : string.Join("\n", c.Passions.Select(p => p.Rank + ": " + p.Urge))) :
                     string.Join("\n", c.Catalog.Definitions.Where(d => d.Kind == "class_feature" && d.MinimumLevel <= c.Level).Select(d => d.Name).Concat(c.Choices.Select(choice => c.Catalog.Get(choice).Name)));
-                var index = _preferences.Order.IndexOf(id);
                 section.Up.interactable = index > 0; section.Down.interactable = index < _preferences.Order.Count - 1;
                 section.Up.onClick.AddListener(() => Change(p => p.Move(id, -1)));
                 section.Down.onClick.AddListener(() => Change(p => p.Move(id, 1)));

@@ -22,8 +22,7 @@ namespace DalsaRen.Tabletop
                 new SkillDefinition("medicine", "wits"), new SkillDefinition("lore", "wits"), new SkillDefinition("insight", "empathy"), new SkillDefinition("persuasion", "empathy") },
             new[] { 12 }, new[] { 1 }, new Dictionary<string, string> { ["rules"] = "demo" });
 
-        [SerializeField] private RectInt[] _obstacles = { new RectInt(14, 10, 2, 2), new RectInt(26, 18, 2, 2) };
-        public RectInt[] Obstacles { get { return _obstacles; } }
+        public RectInt[] Obstacles = { new RectInt(14, 10, 2, 2), new RectInt(26, 18, 2, 2) };
 
         /// <summary>
         /// The seed is forced odd, because SeededRandomSource refuses zero.
@@ -32,7 +31,7 @@ namespace DalsaRen.Tabletop
         public GameSession CreateSession()
         {
             var session = CreateEmptySession(); var board = new SpatialBoard { WidthFeet = 40, HeightFeet = 30 };
-            foreach (var o in _obstacles) for (var x = o.x; x < o.x + o.width; x++) for (var y = o.y; y < o.y + o.height; y++) board.Obstacles.Add(new GridPoint(x, y, 0));
+            foreach (var o in Obstacles) for (var x = o.x; x < o.x + o.width; x++) for (var y = o.y; y < o.y + o.height; y++) board.Obstacles.Add(new GridPoint(x, y, 0));
             Execute(session, new ConfigureBoardCommand(board));
             // Plain, Tall and Long footprints: 2 ft, 3 wide and 6 high, 2 wide and 6 long.
             Token(session, "hero", "player", new SpatialProfile { Id = "humanoid", Size = "2", StrideFeet = 6, StepFeet = 2, ReachFloorFeet = 0, ReachCeilingFeet = 4, Provenance = "Demo fixture" }, new GridPoint(6, 6, 0));

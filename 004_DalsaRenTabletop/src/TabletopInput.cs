@@ -20,30 +20,28 @@ namespace DalsaRen.Tabletop
         /// </summary>
         public Rect NavigationBounds = new Rect(0, 0, 40, 30);
         public bool InputBlocked { get; set; }
-        private GridPoint? _pressed, _lastPress; private GridPoint _grab; private bool _dragging; private Vector2? _pan;
+        private GridPoint? _pressed, _lastPress; private GridPoint _grab; private Vector2? _pan;
 
         private void Update()
         {
             if (InputBlocked || Mouse.current == null || Keyboard.current == null) return;
-            // A drag the interaction canceled (a revision change, a new selection) is over here too.
-            if (_dragging && !Presenter.Interaction.IsDragging) { _dragging = false; _pressed = null; }
-            var mouse = Mouse.current; var screen = mouse.position.ReadValue(); var world = World(screen); var cell = Cell(world);
+            var mouse = Mouse.current; var screen = mouse.position.ReadValue(); var world = World(screen); var cell = Cell(world); var interaction = Presenter.Interaction;
             // A press over UI or outside the board viewport is left to the UI; a drag or pan
             // already under way keeps running there.
             var free = BoardCamera.pixelRect.Contains(screen) && !(EventSystem.current != null && EventSystem.current.IsPointerOverGameObject());
-            if (_dragging && Keyboard.current.escapeKey.wasPressedThisFrame) { Presenter.Cancel(); _dragging = false; _pressed = null; }
+            if (interaction.IsDragging && Keyboard.current.escapeKey.wasPressedThisFrame) { Presenter.Cancel(); _pressed = null; }
             if (free && mouse.leftButton.wasPressedThisFrame)
             {
                 var id = Presenter.Pick(world, _lastPress.Equals(cell)); _lastPress = cell; Presenter.Select(id); _pressed = id == null ? (GridPoint?)null : cell;
             }
-            else if (_pressed.HasValue && mouse.leftButton.isPressed && !_dragging && !_pressed.Value.Equals(cell))
+            else if (_pressed.HasValue && mouse.leftButton.isPressed && !interaction.IsDragging && !_pressed.Value.Equals(cell))
             {
                 // The grab offset, taken from the anchor Begin previews at, keeps the token under
                 // the same point of the cursor while it moves.
-                _dragging = Presenter.Interaction.Begin(Kind()); if (!_dragging) _pressed = null; else { var anchor = Presenter.Interaction.Ghost.Position; _grab = new GridPoint(_pressed.Value.X - anchor.X, _pressed.Value.Y - anchor.Y, 0); }
+                if (!interaction.Begin(Kind())) _pressed = null; else { var anchor = interaction.Ghost.Position; _grab = new GridPoint(_pressed.Value.X - anchor.X, _pressed.Value.Y - anchor.Y, 0); }
             }
-            if (_dragging && mouse.leftButton.isPressed) { var target = Presenter.Interaction.Ghost.Position; target.X = cell.X - _grab.X; target.Y = cell.Y - _grab.Y; if (!target.Equals(Presenter.Interaction.Ghost.Position)) { Presenter.Interaction.PreviewAt(target); Presenter.ShowPreview(); } }
-            if (mouse.leftButton.wasReleasedThisFrame) { if (_dragging) Presenter.Commit(); _dragging = false; _pressed = null; }
+            if (interaction.IsDragging && mouse.leftButton.isPressed) { var target = interaction.Ghost.Position; target.X = cell.X - _grab.X; target.Y = cell.Y - _grab.Y; if (!target.Equals(interaction.Ghost.Position)) { interaction.PreviewAt(target); Presenter.ShowPreview(); } }
+            if (mouse.leftButton.wasReleasedThisFrame) { if (interaction.IsDragging) Presenter.Commit(); _pressed = null; }
             if (free && !mouse.leftButton.isPressed && !mouse.rightButton.isPressed) Presenter.Hover(Presenter.Pick(world));
             Navigate(mouse, screen, free);
         }

@@ -37,9 +37,9 @@ namespace DalsaRen.Host
                     case "type": Control<InputField>(rest, true, "input", (field, text) => { field.ActivateInputField(); field.text = text; field.onEndEdit.Invoke(text); field.DeactivateInputField(); }); break;
                     case "choose": Control<Dropdown>(rest, true, "choice", Choose); break;
                     case "toggle": Control<Toggle>(rest, false, "toggle", (toggle, _) => toggle.isOn = !toggle.isOn); break;
-                    case "board": Point(rest, 0); Mouse.current.leftButton.Set(true); Frame(); Mouse.current.leftButton.Set(false); break;
+                    case "board": Point(Number(rest[0]), Number(rest[1])); Mouse.current.leftButton.Set(true); Frame(); Mouse.current.leftButton.Set(false); break;
                     case "drag": Drag(rest); break;
-                    case "hover": Point(rest, 0); break;
+                    case "hover": Point(Number(rest[0]), Number(rest[1])); break;
                     case "key": var key = Key(rest[0]); key.Set(true); Frame(); key.Set(false); break;
                     case "scroll": Mouse.current.scroll.Set(new Vector2(0, Number(rest[0]))); break;
                     case "frame": for (var i = 1; i < int.Parse(rest[0], CultureInfo.InvariantCulture); i++) Frame(); break;
@@ -81,9 +81,9 @@ namespace DalsaRen.Host
         }
 
         /// <summary>Moves the mouse to the middle of board cell X Y (feet), through the board camera.</summary>
-        private void Point(string[] words, int at)
+        private void Point(float x, float y)
         {
-            var screen = Camera().WorldToScreenPoint(new Vector3(Number(words[at]) + 0.5f, Number(words[at + 1]) + 0.5f, 0));
+            var screen = Camera().WorldToScreenPoint(new Vector3(x + 0.5f, y + 0.5f, 0));
             Mouse.current.position.Set(new Vector2(screen.x, screen.y));
         }
         /// <summary>Holds the modifiers, presses at the first cell, moves to the second over a few frames and releases there.</summary>
@@ -92,8 +92,8 @@ namespace DalsaRen.Host
             var modifiers = words.Skip(4).SelectMany(w => w.Split('+')).Select(w => Key(w == "shift" || w == "ctrl" || w == "alt" ? "left" + w : w)).ToArray();
             float x1 = Number(words[0]), y1 = Number(words[1]), x2 = Number(words[2]), y2 = Number(words[3]);
             foreach (var modifier in modifiers) modifier.Set(true);
-            Point(words, 0); Mouse.current.leftButton.Set(true); Frame();
-            for (var step = 1; step <= 4; step++) { Point(new[] { (x1 + (x2 - x1) * step / 4).ToString(CultureInfo.InvariantCulture), (y1 + (y2 - y1) * step / 4).ToString(CultureInfo.InvariantCulture) }, 0); Frame(); }
+            Point(x1, y1); Mouse.current.leftButton.Set(true); Frame();
+            for (var step = 1; step <= 4; step++) { Point(x1 + (x2 - x1) * step / 4, y1 + (y2 - y1) * step / 4); Frame(); }
             // What the board shows while the button is still held: the ghost's preview line.
             var presenter = _root.GetComponentInChildren<TabletopPresenter>(); if (presenter != null && presenter.Interaction.IsDragging) Print("Preview: " + presenter.Interaction.Message);
             Mouse.current.leftButton.Set(false); Frame();
@@ -106,13 +106,14 @@ namespace DalsaRen.Host
         {
             if (!node.gameObject.activeInHierarchy || node.GetComponent<Canvas>() != null && !node.GetComponent<Canvas>().enabled) return;
             var button = node.GetComponent<Button>(); var field = node.GetComponent<InputField>(); var dropdown = node.GetComponent<Dropdown>(); var toggle = node.GetComponent<Toggle>(); var text = node.GetComponent<Text>();
-            if (button != null) Print("[" + LabelOf(button) + "]" + (button.interactable ? "" : " (unavailable)"));
-            else if (field != null) Print(LabelOf(field) + ": " + field.text);
-            else if (dropdown != null) { if (dropdown.options.Count > 0) Print(LabelOf(dropdown) + ": " + dropdown.options[dropdown.value].text + "  (" + string.Join(" | ", dropdown.options.Select(o => o.text)) + ")"); }
-            else if (toggle != null) Print(LabelOf(toggle) + ": " + (toggle.isOn ? "on" : "off"));
+            if (button != null) Print("[" + LabelOf(button) + "]" + Unavailable(button));
+            else if (field != null) Print(LabelOf(field) + ": " + field.text + Unavailable(field));
+            else if (dropdown != null) { if (dropdown.options.Count > 0) Print(LabelOf(dropdown) + ": " + dropdown.options[dropdown.value].text + "  (" + string.Join(" | ", dropdown.options.Select(o => o.text)) + ")" + Unavailable(dropdown)); }
+            else if (toggle != null) Print(LabelOf(toggle) + ": " + (toggle.isOn ? "on" : "off") + Unavailable(toggle));
             else { if (text != null && text.enabled && text.text.Length > 0 && !IsLabel(text)) Print(text.text); foreach (Transform child in node) Show(child); }
         }
 
+        private static string Unavailable(Selectable control) { return control.interactable ? "" : " (unavailable)"; }
         /// <summary>The board is not drawn here, so show names the part of it the board camera frames.</summary>
         private void View() { var camera = Camera(); if (camera != null && camera.gameObject.activeInHierarchy) Print(string.Format(CultureInfo.InvariantCulture, "Board view: centre {0:0.##}, {1:0.##} ft; {2:0.##} ft tall", camera.transform.position.x, camera.transform.position.y, camera.orthographicSize * 2)); }
         private Camera Camera() { var input = _root.GetComponentInChildren<TabletopInput>(); return input == null ? null : input.BoardCamera; }

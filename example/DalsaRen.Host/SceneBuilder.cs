@@ -19,13 +19,12 @@ namespace DalsaRen.Host
     public static partial class SceneBuilder
     {
         /// <summary>The tabletop pieces every scene with a board shares.</summary>
-        public sealed class Board { public TabletopFixture Fixture; public TabletopPresenter Presenter; public TabletopHud Hud; public TabletopInput Input; public Camera Camera; public Canvas Canvas; public Transform Prefabs; }
+        public sealed class Board { public TabletopFixture Fixture; public TabletopPresenter Presenter; public TabletopInput Input; public Camera Camera; public Canvas Canvas; public Transform Prefabs; }
 
-        /// <summary>Builds the scene a public parameterless method of this class names (case-insensitive), or returns null.</summary>
+        /// <summary>Builds the named scene, or returns null for an unknown name.</summary>
         public static GameObject Build(string scene)
         {
-            var method = typeof(SceneBuilder).GetMethod(scene ?? "", BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null);
-            return method != null && method.ReturnType == typeof(GameObject) ? (GameObject)method.Invoke(null, null) : null;
+            switch (scene) { case "tabletop": return Tabletop(); case "editor": return Editor(); case "characters": return Characters(); default: return null; }
         }
 
         public static GameObject Tabletop() { var root = Root("Tabletop"); BuildBoard(root.transform); root.SetActive(true); return root; }
@@ -69,16 +68,16 @@ namespace DalsaRen.Host
             var board = new Board { Prefabs = Node(parent, "Prefabs") }; board.Prefabs.gameObject.SetActive(false);
             board.Fixture = Add<TabletopFixture>(parent, "Tabletop Fixture");
             board.Camera = Add<Camera>(parent, "Board Camera"); board.Camera.orthographic = true; board.Camera.orthographicSize = 17; board.Camera.transform.position = new Vector3(20, 15, -20);
-            board.Canvas = Add<Canvas>(parent, "Tabletop HUD"); board.Canvas.gameObject.AddComponent<GraphicRaycaster>(); board.Hud = board.Canvas.gameObject.AddComponent<TabletopHud>();
-            Controls(board.Hud, board.Canvas.transform, null, "Identity", "Selection", "Target", "Feedback", "Recent", "FacingDegrees:Facing degrees", "ApplyFacing", "ElevationFeet:Elevation feet", "ApplyElevation",
+            board.Canvas = Add<Canvas>(parent, "Tabletop HUD"); board.Canvas.gameObject.AddComponent<GraphicRaycaster>(); var hud = board.Canvas.gameObject.AddComponent<TabletopHud>();
+            Controls(hud, board.Canvas.transform, null, "Identity", "Selection", "Target", "Feedback", "Recent", "FacingDegrees:Facing degrees", "ApplyFacing", "ElevationFeet:Elevation feet", "ApplyElevation",
                 "TransferControl", "SwitchIdentity:Switch Player / GM", "Rewind");
             board.Presenter = Add<TabletopPresenter>(parent, "Tabletop");
-            Set(board.Presenter, "Fixture", board.Fixture); Set(board.Presenter, "Hud", board.Hud);
+            Set(board.Presenter, "Fixture", board.Fixture); Set(board.Presenter, "Hud", hud);
             Set(board.Presenter, "Tokens", ProfileIds(board.Fixture).Select(id => Token(board.Prefabs, id)).ToArray()); Set(board.Presenter, "CharacterToken", Token(board.Prefabs, "character"));
             Set(board.Presenter, "TokenRoot", Node(board.Presenter.transform, "Tokens")); Set(board.Presenter, "OverlayRoot", Node(board.Presenter.transform, "Overlays")); Set(board.Presenter, "Path", Line(board.Presenter.transform, "Path", 0.08f));
             Set(board.Presenter, "CellPrefab", Line(board.Prefabs, "Cell Outline", 0.04f)); Set(board.Presenter, "ArcPrefab", Line(board.Prefabs, "Arc Line", 0.04f)); Set(board.Presenter, "ReachPrefab", Line(board.Prefabs, "Reach Ring", 0.03f));
             board.Input = Add<TabletopInput>(parent, "Board Input");
-            Set(board.Input, "Presenter", board.Presenter); Set(board.Input, "BoardCamera", board.Camera); Set(board.Input, "NavigationBounds", new Rect(0, 0, 40, 30));
+            Set(board.Input, "Presenter", board.Presenter); Set(board.Input, "BoardCamera", board.Camera);
             return board;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity: Camera (orthographic projection only), renderers, textures and sprites (no drawing), Application, Debug, Time, Screen.
+// Stand-in for Unity: Camera (orthographic projection only), renderers, textures and sprites (no drawing), Application, Debug.
 using System;
 using System.IO;
 using System.Text;
@@ -9,29 +9,24 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        private float? _aspect;
-        private Rect? _pixelRect;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        /// <summary>pixelWidth / pixelHeight unless set.</summary>
-        public float aspect { get => _aspect ?? (pixelHeight == 0 ? 0 : (float)pixelWidth / pixelHeight); set => _aspect = value; }
-        /// <summary>(0, 0, Screen.width, Screen.height) unless set.</summary>
-        public Rect pixelRect { get => _pixelRect ?? new Rect(0, 0, Screen.width, Screen.height); set => _pixelRect = value; }
-        public int pixelWidth => (int)pixelRect.width;
+        public float aspect => (float)pixelWidth / pixelHeight;
+        /// <summary>The whole screen, 1280 x 720 pixels here.</summary>
+        public Rect pixelRect => new Rect(0, 0, 1280, 720);
+        int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
-        /// <summary>The first enabled camera tagged "MainCamera".</summary>
-        public static Camera main { get { foreach (var c in StandInHost.Live) if (c is Camera camera && !camera._destroyed && camera.isActiveAndEnabled && camera.gameObject.CompareTag("MainCamera")) return camera; return null; } }
-        float UnitsPerPixel => 2f * orthographicSize / pixelRect.height;
+        float UnitsPerPixel => 2f * orthographicSize / pixelHeight;
         /// <summary>Orthographic: world = position + rotation * ((screen - pixel rect centre) * 2 * orthographicSize / pixelHeight, screen.z).</summary>
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {
-            var centre = pixelRect.center; var u = UnitsPerPixel;
-            return transform.position + transform.rotation * new Vector3((position.x - centre.x) * u, (position.y - centre.y) * u, position.z);
+            var u = UnitsPerPixel;
+            return transform.position + transform.rotation * new Vector3((position.x - pixelWidth / 2f) * u, (position.y - pixelHeight / 2f) * u, position.z);
         }
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
-            var local = Quaternion.Inverse(transform.rotation) * (position - transform.position); var centre = pixelRect.center; var u = UnitsPerPixel;
-            return new Vector3(centre.x + local.x / u, centre.y + local.y / u, local.z);
+            var local = Quaternion.Inverse(transform.rotation) * (position - transform.position); var u = UnitsPerPixel;
+            return new Vector3(pixelWidth / 2f + local.x / u, pixelHeight / 2f + local.y / u, local.z);
         }
     }
 
@@ -39,7 +34,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public int sortingOrder { get; set; }
     }
 
     public sealed class SpriteRenderer : Renderer
@@ -53,7 +47,6 @@ namespace UnityEngine
         private Vector3[] _positions = new Vector3[0];
         public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
         /// <summary>Sets up to positionCount positions, as Unity does.</summary>
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, _positions, Math.Min(positions.Length, _positions.Length));
         public Color startColor { get; set; } = Color.white;
@@ -61,8 +54,6 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool useWorldSpace { get; set; } = true;
     }
 
     public class Texture : Object
@@ -77,11 +68,12 @@ namespace UnityEngine
     {
         internal byte[] _rgba;
         public Texture2D(int width, int height) { _width = width; _height = height; _rgba = new byte[width * height * 4]; }
-        public Color GetPixel(int x, int y) { var i = (y * _width + x) * 4; return new Color(_rgba[i] / 255f, _rgba[i + 1] / 255f, _rgba[i + 2] / 255f, _rgba[i + 3] / 255f); }
-        public void SetPixel(int x, int y, Color color) { var i = (y * _width + x) * 4; _rgba[i] = Byte(color.r); _rgba[i + 1] = Byte(color.g); _rgba[i + 2] = Byte(color.b); _rgba[i + 3] = Byte(color.a); }
-        public void SetPixels(Color[] colors) { for (var i = 0; i < colors.Length && i < _width * _height; i++) SetPixel(i % _width, i / _width, colors[i]); }
+        public void SetPixels(Color[] colors)
+        {
+            for (var i = 0; i < colors.Length && i < _width * _height; i++) { var c = colors[i]; _rgba[i * 4] = Byte(c.r); _rgba[i * 4 + 1] = Byte(c.g); _rgba[i * 4 + 2] = Byte(c.b); _rgba[i * 4 + 3] = Byte(c.a); }
+        }
         public void Apply() { }
-        static byte Byte(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
+        static byte Byte(float v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255f);
         /// <summary>Swaps top-down image rows and Unity's bottom-up rows.</summary>
         internal static byte[] Flip(byte[] rgba, int width, int height)
         {
@@ -95,16 +87,14 @@ namespace UnityEngine
     public static class ImageConversion
     {
         /// <summary>Replaces the texture's size and pixels; false when the data is not a readable image.</summary>
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             ImageResult image;
             try { image = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
             catch (Exception) { return false; }
-            if (image == null || image.Width <= 0 || image.Height <= 0) return false;
             tex._width = image.Width; tex._height = image.Height; tex._rgba = Texture2D.Flip(image.Data, image.Width, image.Height);
             return true;
         }
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
             using (var stream = new MemoryStream())
@@ -118,24 +108,18 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        /// <summary>In pixels, as Unity reports it (Create takes it normalized).</summary>
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public Bounds bounds { get { var size = new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f); return new Bounds(new Vector3((0.5f - pivot.x / rect.width) * size.x, (0.5f - pivot.y / rect.height) * size.y, 0), size); } }
+        /// <summary>Only the size is kept: the rect in units of pixelsPerUnit.</summary>
+        public Bounds bounds { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, bounds = new Bounds { size = new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f) } };
     }
 
     public class TextAsset : Object
     {
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { this.text = text; }
-        public string text { get; }
-        public byte[] bytes => Encoding.UTF8.GetBytes(text);
+        public TextAsset(string text) { bytes = Encoding.UTF8.GetBytes(text); }
+        public byte[] bytes { get; }
     }
 
-    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         /// <summary>There is no layout, so there is nothing to update.</summary>
@@ -152,27 +136,7 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Error.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-    }
-
-    public static class Time
-    {
-        /// <summary>Setter is stand-in only (default 1/60 s).</summary>
-        public static float deltaTime { get; set; } = 1f / 60f;
-        public static float time { get; internal set; }
-        public static int frameCount { get; internal set; }
-    }
-
-    public static class Screen
-    {
-        /// <summary>Setters are stand-in only.</summary>
-        public static int width { get; set; } = 1280;
-        public static int height { get; set; } = 720;
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
         public bool wasReleasedThisFrame { get; private set; }
-        public float ReadValue() => isPressed ? 1f : 0f;
         internal event Action Changed;
         /// <summary>Stand-in only: a change sets wasPressed/wasReleasedThisFrame until the end of the next StandInHost.RunFrame.</summary>
         public void Set(bool pressed)
@@ -22,11 +21,7 @@ namespace UnityEngine.InputSystem.Controls
         internal void EndFrame() { wasPressedThisFrame = false; wasReleasedThisFrame = false; }
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public KeyControl(Key keyCode) { this.keyCode = keyCode; }
-        public Key keyCode { get; }
-    }
+    public class KeyControl : ButtonControl { }
 
     public class Vector2Control
     {
@@ -39,14 +34,8 @@ namespace UnityEngine.InputSystem.Controls
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key
-    {
-        None, Space, Enter, Tab,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl,
-        Escape, LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete
-    }
+    /// <summary>The keys the project reads.</summary>
+    public enum Key { G, LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, Escape }
 
     /// <summary>Mouse.current is never null. Scroll returns to zero at the end of every frame.</summary>
     public class Mouse
@@ -56,8 +45,7 @@ namespace UnityEngine.InputSystem
         public Vector2Control scroll { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
-        public ButtonControl middleButton { get; } = new ButtonControl();
-        internal void EndFrame() { leftButton.EndFrame(); rightButton.EndFrame(); middleButton.EndFrame(); scroll.Set(Vector2.zero); }
+        internal void EndFrame() { leftButton.EndFrame(); rightButton.EndFrame(); scroll.Set(new Vector2(0, 0)); }
     }
 
     /// <summary>Keyboard.current is never null; keyboard[key] and the named keys are the same controls; shift/ctrl/alt follow either side.</summary>
@@ -71,20 +59,12 @@ namespace UnityEngine.InputSystem
         public ButtonControl altKey { get; } = new ButtonControl();
         Keyboard()
         {
-            foreach (Key key in Enum.GetValues(typeof(Key))) if (key != Key.None) _keys[key] = new KeyControl(key);
+            foreach (Key key in Enum.GetValues(typeof(Key))) _keys[key] = new KeyControl();
             Pair(Key.LeftShift, Key.RightShift, shiftKey); Pair(Key.LeftCtrl, Key.RightCtrl, ctrlKey); Pair(Key.LeftAlt, Key.RightAlt, altKey);
         }
         void Pair(Key left, Key right, ButtonControl either) { Action sync = () => either.Set(this[left].isPressed || this[right].isPressed); this[left].Changed += sync; this[right].Changed += sync; }
         internal void EndFrame() { foreach (var key in _keys.Values) key.EndFrame(); shiftKey.EndFrame(); ctrlKey.EndFrame(); altKey.EndFrame(); }
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
         public KeyControl gKey => this[Key.G];
     }
 }

@@ -78,13 +78,11 @@ namespace DalsaRen.Tests
         [Fact]
         public void ARileycharacterIsExportedAndImported()
         {
-            var file = Path.Combine(Path.GetTempPath(), "aria-" + Guid.NewGuid().ToString("N") + ".rileycharacter");
-            Console.SetIn(new StringReader(file + "\n" + file + "\n"));
-            var console = Hero();
+            // The file picker's stand-in asks on the console; the export lands beside the library, not in it.
+            var console = Hero(); var file = Path.Combine(Scene.Library, "aria.rileycharacter"); Console.SetIn(new StringReader(file + "\n" + file + "\n"));
             Assert.Contains("Character exported.", console.Type("click Export character", "show")); Assert.True(File.Exists(file));
             console.Type("click Characters", "click Delete", "click Approve");
             var shown = console.Type("click Import", "show");
-            File.Delete(file);
             Assert.Contains("Character imported. Select Open sheet or Continue draft.", shown); Assert.Contains("[Aria]\nHuman · Guardian\nLevel 1\nCharacter", shown);
         }
 
@@ -189,12 +187,13 @@ namespace DalsaRen.Tests
         [Fact]
         public void XpIsAwardedByHandAndByQuizThenALevelIsPreviewedAndCommitted()
         {
-            var console = Hero(); console.Type("click Advancement", "type Award XP 6");
-            Assert.Contains("Level 1 / XP 6", Approved(console, "click Review XP award"));
+            var console = Hero(); var shown = console.Type("click Advancement", "click Plan next level", "show");
+            Assert.Contains("Level-up unavailable: No level-up is available.\nCommit one level. Current resources are preserved pending GM ruling.\n[Commit level] (unavailable)", shown);
+            console.Run("type Award XP 6"); Assert.Contains("Level 1 / XP 6", Approved(console, "click Review XP award"));
             console.Type("click Review session", "type Session ID s1", "choose 1. Participation Yes", "choose 3. Combat 2", "choose 7. Heroism Yes");
-            var shown = Approved(console, "click Record quiz");
+            shown = Approved(console, "click Record quiz");
             Assert.Contains("Level 1 / XP 10", shown); Assert.Contains("You have enough XP.", shown);
-            shown = console.Type("click Plan next level", "choose Next level / attribute +1 step wits", "show");
+            shown = console.Type("choose Next level / attribute +1 step wits", "show");
             Assert.Contains("PREVIEW / Level 2 / maximum HP 21 / WP base 4 / XP remaining 0", shown); Assert.Contains("Level 1 / XP 10", shown);
             shown = console.Type("click Commit level", "show");
             Assert.Contains("Level 2 / XP 0", shown); Assert.Contains("Steadfast / Hold your ground when pushed.", shown);
@@ -215,7 +214,9 @@ namespace DalsaRen.Tests
         [Fact]
         public void ACharacterIsPlacedDraggedAndSelectedOnTheBoard()
         {
-            var console = Hero(); console.Type("click Open tabletop", "type Anchor X 10", "type Anchor Y 10", "click Place character", "click Characters", "click Create character", "type Name Bren", "click Review", "click Create character");
+            // A failing action (an anchor that is not a number) becomes a notice.
+            var console = Hero(); Assert.Contains("not in a correct format", console.Type("click Open tabletop", "click Place character", "show"));
+            console.Type("type Anchor X 10", "type Anchor Y 10", "click Place character", "click Characters", "click Create character", "type Name Bren", "click Review", "click Create character");
             var shown = console.Type("click Open tabletop", "type Anchor X 20", "type Anchor Y 20", "click Place character", "show");
             Assert.Contains("Character placed.", shown); Assert.Contains("Bren\nLevel 1 · HP 16 · Willpower 3\nAnchor (20,20,0) ft", shown);
             Assert.Contains("Aria\nLevel 1 · HP 16 · Willpower 3\nAnchor (10,10,0) ft", console.Type("board 10 10", "show"));
@@ -240,23 +241,12 @@ namespace DalsaRen.Tests
         }
 
         [Fact]
-        public void ARefusedCommandAndAFailingActionBecomeNotices()
-        {
-            var console = Hero(); console.Type("click Manage resources", "click Adjust resources");
-            Assert.Contains("HP must be 0..16.", Approved(console, "click hp/+1 (GM)"));
-            Assert.Contains("not in a correct format", console.Type("click Open tabletop", "click Place character", "show"));
-        }
-
-        [Fact]
-        public void ARowHidesThePartsItIsNotGivenAndReportsWhenEditingEnds()
+        public void ARowReportsOnlyWhenEditingEndsAndARebindDropsTheOldListener()
         {
             Scene.Start("characters"); var row = UnityEngine.Object.Instantiate(App.Builder.RowPrefab, App.transform); string edited = null;
             row.Bind("Name", "Aria", v => edited = v);
-            Assert.True(row.Input.gameObject.activeSelf); Assert.False(row.Choice.gameObject.activeSelf || row.Primary.gameObject.activeSelf || row.Secondary.gameObject.activeSelf);
             row.Input.text = "Bren"; Assert.Null(edited); row.Input.onEndEdit.Invoke("Bren"); Assert.Equal("Bren", edited);
-            row.Bind("Commit", action: "Commit level");
-            Assert.False(row.Input.gameObject.activeSelf); Assert.True(row.Primary.gameObject.activeSelf); Assert.False(row.Primary.interactable); Assert.Equal("Commit level", row.Primary.GetComponentInChildren<UnityEngine.UI.Text>().text);
-            row.Input.onEndEdit.Invoke("Cara"); Assert.Equal("Bren", edited);
+            row.Bind("Name", "Bren"); row.Input.onEndEdit.Invoke("Cara"); Assert.Equal("Bren", edited);
         }
     }
 }

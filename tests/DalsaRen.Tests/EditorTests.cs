@@ -11,11 +11,12 @@ namespace DalsaRen.Tests
     [Collection("Unity scenes")]
     public sealed class EditorTests
     {
-        /// <summary>An 800 x 600 px picture in the test library folder.</summary>
+        /// <summary>An 800 x 600 px picture in the test library folder; a "bad" one is not an image.</summary>
         private static string Picture(string name)
         {
-            var texture = new Texture2D(800, 600); var path = Path.Combine(Scene.Library, name);
-            if (name.EndsWith(".png")) File.WriteAllBytes(path, texture.EncodeToPNG());
+            var path = Path.Combine(Scene.Library, name);
+            if (name.StartsWith("bad")) File.WriteAllText(path, "not an image");
+            else if (name.EndsWith(".png")) File.WriteAllBytes(path, new Texture2D(800, 600).EncodeToPNG());
             else using (var file = File.Create(path)) new ImageWriter().WriteJpg(new byte[800 * 600 * 3], 800, 600, ColorComponents.RedGreenBlue, file, 90);
             return path;
         }
@@ -64,20 +65,14 @@ namespace DalsaRen.Tests
         }
 
         [Theory]
-        [InlineData("map.png")]
-        [InlineData("map.jpg")]
-        public void BackgroundImportTakesThePicturesPixelSize(string name)
+        [InlineData("map.png", "Background replaced.", "Pixels per foot: 20", "Image height: 30")]
+        [InlineData("map.jpg", "Background replaced.", "Pixels per foot: 20", "Image height: 30")]
+        [InlineData("bad.png", "Unreadable image: bad.png")]
+        public void BackgroundImportTakesThePicturesPixelSize(string name, params string[] expected)
         {
-            var console = Scene.Start("editor"); var path = Picture(name);
-            var shown = console.Type("click map", "click import background", "type file name " + path, "click confirm", "show");
-            Assert.Contains("Background replaced.", shown); Assert.Contains("Pixels per foot: 20", shown); Assert.Contains("Image height: 30", shown);
-        }
-
-        [Fact]
-        public void BackgroundImportRefusesAnUnreadableImage()
-        {
-            var console = Scene.Start("editor"); File.WriteAllText(Path.Combine(Scene.Library, "bad.png"), "not an image");
-            Assert.Contains("Unreadable image: bad.png", console.Type("click map", "click import background", "type file name " + Path.Combine(Scene.Library, "bad.png"), "click confirm", "show"));
+            var console = Scene.Start("editor");
+            var shown = console.Type("click map", "click import background", "type file name " + Picture(name), "click confirm", "show");
+            foreach (var text in expected) Assert.Contains(text, shown);
         }
 
         [Fact]
@@ -148,6 +143,7 @@ namespace DalsaRen.Tests
             var console = Scene.Start("editor");
             Assert.Contains("Board view: centre 20, 15 ft; 31.5 ft tall", console.Type("hover 20 15", "scroll 1", "click capture view", "click fit view", "show"));
             Assert.Contains("Board view: centre 20, 15 ft; 27.2 ft tall", console.Type("click restore view", "show"));
+            Assert.Contains("Board view: centre 20, 15 ft; 34 ft tall", console.Type("scroll -1", "show"));
         }
 
         [Fact]

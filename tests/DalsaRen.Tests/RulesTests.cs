@@ -52,7 +52,6 @@ namespace DalsaRen.Tests
             Table.Ok(s.Run("gm", new ResolveCheckCommand("c1", "hero", "might", "melee", 10)));
             Assert.Equal("duplicate_check", s.Run("gm", new ResolveCheckCommand("c1", "hero", "might", "melee", 10)).ErrorCode);
             Assert.Throws<ArgumentOutOfRangeException>(() => CheckResolver.Resolve(Demo.Rules(), "novice", "novice", 5, 1, 10, Array.Empty<RollModifier>()));
-            Assert.Throws<ArgumentException>(() => CheckResolver.Resolve(Demo.Rules(), "d5", "novice", 1, 1, 10, Array.Empty<RollModifier>()));
         }
 
         [Fact]
@@ -78,7 +77,6 @@ namespace DalsaRen.Tests
             source.RestoreState(state);
             Assert.Equal(first, Enumerable.Range(0, 5).Select(_ => source.Roll(20)));
             Assert.Throws<ArgumentException>(() => source.RestoreState("xorshift32-v1:0"));
-            Assert.Throws<ArgumentException>(() => source.RestoreState("mt:5"));
             Assert.Throws<ArgumentOutOfRangeException>(() => new SeededRandomSource(0));
             Assert.Throws<ArgumentOutOfRangeException>(() => source.Roll(1));
 

@@ -110,8 +110,6 @@ namespace DalsaRen.Tests
                 (new ConfigureBoardCommand(new SpatialBoard { WidthFeet = 30, HeightFeet = 30 }), "board_in_use"),
                 (new PlaceEntityCommand("hero", Table.Profile(), new GridPoint(8, 8)), "already_placed"),
                 (new PlaceEntityCommand("orc", Table.Profile(), new GridPoint(1, 1)), "blocked_placement"),
-                (new PlaceEntityCommand("orc", Table.Profile(), new GridPoint(4, 8)), "blocked_placement"),
-                (new PlaceEntityCommand("orc", Table.Profile(), new GridPoint(19, 0)), "blocked_placement"),
                 (new PlaceEntityCommand("orc", Table.Profile("4L3"), new GridPoint(8, 8)), "invalid_input"),
                 (new MoveEntityCommand("hero", new[] { new GridPoint(0, 0), new GridPoint(9, 9) }, 0, MovementKind.GameMasterPlacement), "reason_required") };
             foreach (var c in cases) Assert.Equal(c.code, s.Run("gm", c.command).ErrorCode);

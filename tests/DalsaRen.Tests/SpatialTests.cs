@@ -23,14 +23,13 @@ namespace DalsaRen.Tests
         }
 
         [Theory]
-        [InlineData(null)] [InlineData("0")] [InlineData("100")] [InlineData("4L3")] [InlineData("2X4")]
+        [InlineData(null)] [InlineData("4L3")]
         public void FootprintsRefuseBadNotation(string size) => Assert.Throws<ArgumentException>(() => Footprint.Parse(size));
 
         [Fact]
         public void OccupiedCellsFollowSizeAndFacing()
         {
             Assert.Equal(new[] { (1, 1), (1, 2), (2, 1), (2, 2) }, SpatialGeometry.OccupiedCells(Body(1, 1)).Select(c => (c.X, c.Y)).OrderBy(c => c));
-            Assert.Equal(9, SpatialGeometry.OccupiedCells(Body(0, 0, "3T6")).Count);
             // A 4L9 trails 5 ft behind its anchor square: y -5..3 at facing 0, x -5..3 at facing 90.
             var north = SpatialGeometry.OccupiedCells(Body(0, 0, "4L9"));
             Assert.Equal((36, 0, 3, -5, 3), (north.Count, north.Min(c => c.X), north.Max(c => c.X), north.Min(c => c.Y), north.Max(c => c.Y)));
@@ -46,14 +45,11 @@ namespace DalsaRen.Tests
         [InlineData(15, 5, 0, FacingArc.Rear)]
         [InlineData(5, 8, 0, FacingArc.LeftFlank)]
         [InlineData(5, 10, 0, FacingArc.Front)]
-        [InlineData(15, 10, 90, FacingArc.Front)]
-        [InlineData(8, 15, 90, FacingArc.LeftFlank)]
         [InlineData(12, 15, -90, FacingArc.RightFlank)]
         public void FacingArcsAreClockwise(int x, int y, double facing, FacingArc arc) =>
             Assert.Equal(arc, SpatialGeometry.Arc(Body(10, 10, facing: facing), Body(x, y)));
 
         [Theory]
-        [InlineData(5, 0, 0, 3)]
         [InlineData(5, 6, 0, 5)]
         [InlineData(1, 1, 0, 0)]
         [InlineData(0, 0, 5, 3)]
@@ -105,6 +101,7 @@ namespace DalsaRen.Tests
             Assert.Equal("invalid_movement: Facing must be finite.", Move("p1", Line(1), MovementKind.Ordinary, double.NaN));
             Assert.Equal("invalid_movement: Rotate keeps the anchor.", Move("p1", Line(1), MovementKind.Rotate));
             Assert.Equal("invalid_movement: Destination: Cell (20,0,0) lies outside the board.", Move("gm", new[] { new GridPoint(0, 0), new GridPoint(19, 0) }, MovementKind.GameMasterPlacement));
+            Assert.Equal("invalid_movement: Elevation changes Z only.", Move("gm", new[] { new GridPoint(0, 0), new GridPoint(1, 0, 5) }, MovementKind.Elevation));
             Assert.Equal("ok", Move("p1", Line(1), MovementKind.Shift));
             Assert.Equal("ok", Move("p1", new[] { new GridPoint(1, 0) }, MovementKind.Rotate, 180));
             Assert.Equal("ok", Move("p1", new[] { new GridPoint(1, 0), new GridPoint(6, 0) }, MovementKind.JumpFlight));

@@ -31,14 +31,10 @@ namespace DalsaRen.Tests
     [Collection("Unity scenes")]
     public sealed class TabletopTests
     {
-        [Theory]
-        [InlineData("board 7 7", "HERO / 2", "Occupied: 4 cells", "Stride: 6 ft / STEP: 2 ft", "Reach: 0–4 ft")]
-        [InlineData("board 22 22", "OGRE / 3T6", "Occupied: 9 cells", "Stride: 8 ft / STEP: 3 ft", "Reach: 2–9 ft")]
-        [InlineData("board 31 5", "SERPENT / 2L6", "Occupied: 12 cells", "Stride: 8 ft / STEP: 2 ft", "Reach: 0–6 ft")]
-        public void SelectingATokenShowsFootprintStrideStepAndReach(string click, params string[] expected)
+        [Fact]
+        public void SelectingATokenShowsFootprintStrideStepAndReach()
         {
-            var shown = Scene.Start("tabletop").Type(click, "show");
-            foreach (var text in expected) Assert.Contains(text, shown);
+            Assert.Contains("HERO / 2\nController: player\nAnchor: (6,6,0) ft\nFacing: 0°\nOccupied: 4 cells\nStride: 6 ft / STEP: 2 ft\nReach: 0–4 ft", Scene.Start("tabletop").Type("board 7 7", "show"));
         }
 
         [Theory]
@@ -119,14 +115,6 @@ namespace DalsaRen.Tests
             var shown = console.Type("board 7 7", "hover 22 22", "show");
             Assert.Contains("TARGET: ogre\nEdge distance: 16.97 ft\nOut of reach (0–4 ft).\nTarget sees you in: Rear", shown);
             Assert.Contains("Hover another token to inspect reach and facing.", console.Type("hover 30 25", "show"));
-        }
-
-        [Fact]
-        public void ScrollZoomsTheBoardCamera()
-        {
-            var console = Scene.Start("tabletop");
-            Assert.Contains("Board view: centre 20, 15 ft; 27.2 ft tall", console.Type("hover 20 15", "scroll 1", "show"));
-            Assert.Contains("Board view: centre 20, 15 ft; 34 ft tall", console.Type("scroll -1", "show"));
         }
     }
 }

@@ -176,12 +176,8 @@ namespace DalsaRen.Core.Characters
             catalog.Get(c.AncestryId, "ancestry"); catalog.Get(c.ClassId, "class"); catalog.Get(c.BackgroundId, "background");
             if (attributes == null || skills == null || ResolutionRules.AttributeIds.Any(id => !attributes.ContainsKey(id)) || rules.Skills.Keys.Any(id => !skills.ContainsKey(id)))
                 throw new System.ArgumentException("Rate all four attributes and every skill.");
-            var ladder = Ladder(rules);
             foreach (var pair in attributes.Concat(skills))
-            {
-                var die = ladder.FirstOrDefault(d => d.Id == pair.Value) ?? throw new System.ArgumentException("Unknown die for " + pair.Key + ": " + pair.Value);
-                if (die.Sides > catalog.Cap(c.Level)) throw new System.ArgumentException(pair.Key + " cannot exceed d" + catalog.Cap(c.Level) + " at level " + c.Level + ".");
-            }
+                if (rules.GetDie(pair.Value).Sides > catalog.Cap(c.Level)) throw new System.ArgumentException(pair.Key + " cannot exceed d" + catalog.Cap(c.Level) + " at level " + c.Level + ".");
             ValidateTethers(c.Tethers, catalog);
             if (c.Passions.Any(p => p == null || string.IsNullOrWhiteSpace(p.Id) || string.IsNullOrWhiteSpace(p.Urge) || !System.Enum.IsDefined(typeof(SoulRank), p.Rank)) ||
                 c.Passions.Select(p => p.Id).Distinct().Count() != c.Passions.Count) throw new System.ArgumentException("Passions require unique IDs, an urge and a rank.");
@@ -195,7 +191,7 @@ namespace DalsaRen.Core.Characters
             if (c.Willpower < 0 || c.Willpower > catalog.Value("wp_cap")) throw new System.ArgumentException("Willpower must be 0.." + catalog.Value("wp_cap") + ".");
             if (c.Recoveries < 0) throw new System.ArgumentException("Recoveries cannot be negative.");
             if (!creation) return;
-            var steps = ladder.Where(d => d.Sides >= 4).ToArray();
+            var steps = Ladder(rules).Where(d => d.Sides >= 4).ToArray();
             foreach (var (ranks, kind) in new[] { (attributes, "attribute"), (skills, "skill") })
             {
                 int used = ranks.Sum(p => System.Array.FindIndex(steps, d => d.Id == p.Value)), budget = catalog.Value("demo_" + kind + "_steps");

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace DalsaRen.Core.Spatial {
     public sealed class MovementPreview{
         public bool Legal{get;} public string Message{get;} public double DistanceFeet{get;} public int EstimatedActionPoints{get;}
-        public MovementPreview(bool legal,string message,double distance=0,int actionPoints=0){Legal=legal;Message=message;DistanceFeet=distance;EstimatedActionPoints=actionPoints;}
+        public MovementPreview(bool legal,string message,double distance,int actionPoints=0){Legal=legal;Message=message;DistanceFeet=distance;EstimatedActionPoints=actionPoints;}
     }
     /// <summary>Policy m2-euclidean-conservative-v1: distance is the Euclidean length of the submitted path.</summary>
     public static class MovementValidator {

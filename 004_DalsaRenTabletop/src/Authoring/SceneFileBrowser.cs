@@ -28,7 +28,7 @@ namespace DalsaRen.Tabletop.Authoring
         private void Awake()
         {
             _panel.SetActive(false);
-            _files.onValueChanged.AddListener(index => { if (index < _names.Count) _name.text = _names[index]; });
+            _files.onValueChanged.AddListener(index => _name.text = _names[index]);
             _confirm.onClick.AddListener(Confirm); _cancel.onClick.AddListener(Close);
         }
         /// <summary>
@@ -38,11 +38,11 @@ namespace DalsaRen.Tabletop.Authoring
         {
             _directory = directory; _save = save; _chosen = chosen; _extensions = extensions; _names.Clear();
             if (Directory.Exists(directory)) _names.AddRange(Directory.EnumerateFiles(directory).Where(Matches).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
-            _files.ClearOptions(); _files.AddOptions(_names); _files.SetValueWithoutNotify(0);
+            _files.ClearOptions(); _files.AddOptions(_names);
             _name.SetTextWithoutNotify(save || _names.Count == 0 ? "" : _names[0]);
             _title.text = (save ? "Save to " : "Open from ") + directory; _error.text = ""; _panel.SetActive(true);
         }
-        private void Close() { _panel.SetActive(false); _chosen = null; }
+        private void Close() { _panel.SetActive(false); }
         private bool Matches(string path) { return _extensions.Any(e => path.EndsWith(e, StringComparison.OrdinalIgnoreCase)); }
         /// <summary>
         /// Saving adds the first extension when the name has none of them.
@@ -51,7 +51,7 @@ namespace DalsaRen.Tabletop.Authoring
         {
             try {
                 if (string.IsNullOrWhiteSpace(_name.text)) throw new ArgumentException("Pick or type a file name.");
-                var path = Path.GetFullPath(Path.Combine(_directory, _name.text.Trim())); if (_save && !Matches(path)) path += _extensions.FirstOrDefault();
+                var path = Path.GetFullPath(Path.Combine(_directory, _name.text.Trim())); if (_save && !Matches(path)) path += _extensions[0];
                 _chosen(path); Close();
             } catch (Exception ex) { _error.text = ex.Message; }
         }
