@@ -68,6 +68,5 @@ namespace DalsaRen.Host
             root.SetActive(true); return root;
         }
 
-        private static Button Caption(Button button, string caption) { Add<Text>(button.transform, "Caption").text = caption; return button; }
     }
 }

@@ -104,7 +104,7 @@ namespace DalsaRen.Host
                 var parts = spec.TrimStart('=').Split(':'); var name = parts[0]; var caption = parts.Length > 1 ? parts[1] : Words(name);
                 if (spec[0] == '=') { fields.Add(new SceneEditorField { Key = name, Input = Labelled<InputField>(parent, name, caption) }); continue; }
                 var member = Member(hud.GetType(), name); object control;
-                if (member.FieldType == typeof(Button)) { var button = Add<Button>(parent, name); Add<Text>(button.transform, "Caption").text = caption; control = button; }
+                if (member.FieldType == typeof(Button)) control = Caption(Add<Button>(parent, name), caption);
                 else if (member.FieldType == typeof(Text)) control = Add<Text>(parent, name);
                 else if (member.FieldType == typeof(InputField)) control = Labelled<InputField>(parent, name, caption);
                 else if (member.FieldType == typeof(Dropdown)) control = Labelled<Dropdown>(parent, name, caption);
@@ -120,6 +120,7 @@ namespace DalsaRen.Host
             Controls(browser, panel, null, "Title", "Files", "Name:File name", "Confirm", "Cancel", "Error"); return browser;
         }
         private static Transform Panel(object hud, Transform parent, string name, bool shown) { var panel = Node(parent, name); panel.gameObject.SetActive(shown); Set(hud, name, panel.gameObject); return panel; }
+        private static Button Caption(Button button, string caption) { Add<Text>(button.transform, "Caption").text = caption; return button; }
         private static T Labelled<T>(Transform parent, string name, string label) where T : Component { var row = Node(parent, name + " Row"); Add<Text>(row, "Label").text = label; return Add<T>(row, name); }
         private static string Words(string name) { var words = Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " "); return char.ToUpperInvariant(words[0]) + words.Substring(1).ToLowerInvariant(); }
 
