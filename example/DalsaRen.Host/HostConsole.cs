@@ -66,9 +66,10 @@ namespace DalsaRen.Host
         /// </summary>
         private void Control<T>(string[] words, bool text, string kind, Action<T, string> act) where T : Selectable
         {
+            var controls = _root.GetComponentsInChildren<T>().Where(c => Visible(c) && c.interactable).ToArray();
             for (var n = words.Length; n > (text ? 0 : words.Length - 1); n--)
             {
-                var label = string.Join(" ", words.Take(n)); var controls = _root.GetComponentsInChildren<T>().Where(c => Visible(c) && c.interactable).ToArray();
+                var label = string.Join(" ", words.Take(n));
                 var control = controls.FirstOrDefault(c => Named(c, label)) ?? Enumerable.Range(1, label.Length - 1).Where(i => label[i] == '/').Select(i => controls.FirstOrDefault(c => Named(c, label.Substring(i + 1).Trim()) && Within(c, label.Substring(0, i).Trim()))).FirstOrDefault(c => c != null);
                 if (control != null) { act(control, string.Join(" ", words.Skip(n))); return; }
             }
