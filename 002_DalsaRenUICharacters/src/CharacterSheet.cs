@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using DalsaRen.Application.State;
+using DalsaRen.Application.Authoring;
 using DalsaRen.Application.Commands;
 using DalsaRen.Application.Characters;
 using DalsaRen.Core.Characters;
@@ -85,9 +86,9 @@ namespace DalsaRen.UI.Characters
             Title.text = "Character / " + Names[_tab];
             for (var i = 0; i < Tabs.Length; i++) Tabs[i].interactable = i != _tab;
             var entity = _app.Selected;
-            // With no selection, only this prompt is drawn. The tab buttons and title are still
-            // updated.
-            if (entity == null) { Row("Select a character from the Library or create one."); return; }
+            // With no selection, only this prompt is drawn, in the scroll list in place of the
+            // workspace overview. The tab buttons and title are still updated.
+            if (entity == null) { if (_app.Workspace != null) { _app.Workspace.Overview.SetActive(false); _scroll.gameObject.SetActive(true); } Row("Select a character from the Library or create one."); return; }
             if (_app.Workspace != null)
             {
                 // The Overview tab uses the separate workspace panel and hides the scroll list.
@@ -218,7 +219,7 @@ namespace DalsaRen.UI.Characters
                     // also changes the attribute preselected for checks.
                     Row("Voluntary conflict").Bind("Against this Tether: choose an Attribute to take Strain and gain WP; GM confirms player consent.", null, null, ResolutionRules.AttributeIds.ToArray(), Array.IndexOf(ResolutionRules.AttributeIds.ToArray(), _attribute), i => _attribute = ResolutionRules.AttributeIds[i], "Approve friction", () => Act(() => new TetherFrictionCommand(entity.Id, tether.Id, _attribute, _app.Reason.text)));
                     if (_app.SoulEditor != null) Row("Transition").Bind("Propose a narrative transition; confirm or cancel before changing state.", null, null, null, 0, null, "Metamorphosis", () => _app.SoulEditor.Begin("metamorphosis", tether.Id), "Apotheosis", () => _app.SoulEditor.Begin("apotheosis", tether.Id));
-                    Row("Wording").Bind("Calibrate wording (no XP)", tether.Subject, v => { tether.Subject = v; Act(() => new TransformTetherCommand(entity.Id, tether.Id, "calibrate", _app.Reason.text, tether)); });
+                    Row("Wording").Bind("Calibrate wording (no XP)", tether.Subject, v => Act(() => { var calibrated = PlayspaceCodec.Copy(tether); calibrated.Subject = v; return new TransformTetherCommand(entity.Id, tether.Id, "calibrate", _app.Reason.text, calibrated); }));
                 }
                 foreach (var passion in character.Passions)
                 {
@@ -226,17 +227,17 @@ namespace DalsaRen.UI.Characters
                     Row(passion.Urge);
                     if (_app.SoulEditor != null && passion.Rank != SoulRank.Minor)
                         Row("Integration").Bind("Create a lasting Tether one rank below this Passion; cost " + character.Catalog.Value("tether_transition_wp_cost") + " WP.", null, null, null, 0, null, "Integrate", () => _app.SoulEditor.Begin("integrate", passion.Id));
-                    // Every soul edit sends the full Tethers and Passions lists after changing the
-                    // local objects in place.
-                    Row("Passion wording").Bind("Update urge (GM narrative approval)", passion.Urge, v => { passion.Urge = v; Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text)); }, null, 0, null, "Resolve / remove", () => { character.Passions.Remove(passion); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text)); });
+                    // Every soul edit sends the full Tethers and Passions lists, changed on a copy
+                    // only once the action is approved, so a declined edit changes nothing.
+                    Row("Passion wording").Bind("Update urge (GM narrative approval)", passion.Urge, v => Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions.Select(p => p == passion ? new Passion { Id = p.Id, Urge = v, Rank = p.Rank } : p).ToList(), _app.Reason.text)), null, 0, null, "Resolve / remove", () => Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions.Where(p => p != passion).ToList(), _app.Reason.text)));
                     // The dropdown index is the rank value minus one. This assumes Minor, Major
                     // and Defining are 1, 2 and 3.
-                    Row("Passion rank").Bind("Rank (GM narrative approval)", null, null, new[] { "Minor", "Major", "Defining" }, (int)passion.Rank - 1, i => { passion.Rank = (SoulRank)(i + 1); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text)); });
+                    Row("Passion rank").Bind("Rank (GM narrative approval)", null, null, new[] { "Minor", "Major", "Defining" }, (int)passion.Rank - 1, i => Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions.Select(p => p == passion ? new Passion { Id = p.Id, Urge = p.Urge, Rank = (SoulRank)(i + 1) } : p).ToList(), _app.Reason.text)));
                 }
                 // _group is cleared so this row goes under Rows and not inside the last Passion
                 // group. Whitespace-only input is ignored. New Passions always start at Minor with
                 // a GUID-based id.
-                _group = null; Row("New Passion").Bind("Describe a new urge; approval reason is required below.", "", v => { if (!string.IsNullOrWhiteSpace(v)) { character.Passions.Add(new Passion { Id = "passion-" + Guid.NewGuid().ToString("N"), Urge = v, Rank = SoulRank.Minor }); Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions, _app.Reason.text)); } });
+                _group = null; Row("New Passion").Bind("Describe a new urge; approval reason is required below.", "", v => { if (!string.IsNullOrWhiteSpace(v)) Act(() => new UpdateCharacterSoulCommand(entity.Id, character.Tethers, character.Passions.Append(new Passion { Id = "passion-" + Guid.NewGuid().ToString("N"), Urge = v, Rank = SoulRank.Minor }).ToList(), _app.Reason.text)); });
                 foreach (var entry in character.Journal) Row(entry);
             }
             if (_tab == 5)

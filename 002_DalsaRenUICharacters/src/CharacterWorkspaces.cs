@@ -119,9 +119,9 @@ namespace DalsaRen.UI.Characters
             foreach (var path in _app.Library.Files()) _app.Guard(() =>
             {
                 var entry = _app.Library.Read(path, _app.Rules);
-                // Drafts are always kept. A saved character is skipped if one with the same entity
-                // id was read earlier, so the first file wins.
-                if (entry.IsDraft || !_entries.Any(d => d.Entity.Id == entry.Entity.Id)) _entries.Add(entry);
+                // Drafts are always kept. A saved character is skipped if a saved character with the
+                // same entity id was read earlier, so the first file wins.
+                if (entry.IsDraft || !_entries.Any(d => !d.IsDraft && d.Entity.Id == entry.Entity.Id)) _entries.Add(entry);
             });
             // The current selection is kept if it is still listed. Otherwise the first entry is
             // selected, or nothing when the library is empty.

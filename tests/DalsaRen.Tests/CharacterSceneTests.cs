@@ -53,6 +53,8 @@ namespace DalsaRen.Tests
             Assert.Contains("Character Builder / Class", shown); Assert.Contains("[Scout]\nMoves ahead and strikes from range.\nSelected", shown);
             shown = console.Type("click Characters", "show");
             Assert.Contains("[Bren]\nHuman · Scout\nLevel 1\nDraft", shown); Assert.Contains("Unfinished draft", shown);
+            // A copy of the draft exported into the library is read first; the saved character is still listed.
+            Console.SetIn(new StringReader(Path.Combine(Scene.Library, "Characters", "0-bren.rileycharacter") + "\n")); console.Run("click Export");
             Assert.Contains("Name: Bren", console.Type("click Continue draft", "show"));
             Assert.Contains("Human · Scout\nLevel 1\nCharacter", console.Type("click Review", "click Create character", "click Characters", "show"));
         }
@@ -176,7 +178,9 @@ namespace DalsaRen.Tests
         public void PassionsAreRewordedRerankedRemovedAndAdded()
         {
             var console = Hero("click Soul", "click Add Passion", "type Passion Avenge my brother", "choose Passion Major"); console.Type("click Soul");
-            Approved(console, "type Update urge Avenge my sister"); Approved(console, "type Describe a new urge Keep my oath");
+            // A prompt replaced before it is approved sends nothing: the new urge does not go with the wording.
+            console.Run("type Describe a new urge Keep my oath"); Assert.DoesNotContain("Keep my oath", Approved(console, "type Update urge Avenge my sister"));
+            Approved(console, "type Describe a new urge Keep my oath");
             var shown = Approved(console, "choose Passion / Minor/Rank Major");
             Assert.Contains("Passion / Major\nAvenge my sister", shown); Assert.Contains("Passion / Major\nKeep my oath", shown);
             shown = Approved(console, "click Passion / Major/Resolve / remove");
