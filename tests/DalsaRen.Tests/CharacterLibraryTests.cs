@@ -28,7 +28,7 @@ namespace DalsaRen.Tests
             File.WriteAllText(path, File.ReadAllText(path).Replace("\"IsDraft\":true", "\"IsDraft\":false"));
             Assert.Contains("HP must be", Assert.Throws<ArgumentException>(() => library.Read(path, Demo.Rules())).Message);
             Assert.Throws<ArgumentException>(() => library.Delete("../" + hero.Id));
-            Assert.True(library.Delete(hero.Id));
+            Assert.True(new CharacterLibrary(_root + Path.DirectorySeparatorChar).Delete(hero.Id));
             Assert.False(library.Delete(hero.Id));
             Assert.Empty(library.Files());
         }

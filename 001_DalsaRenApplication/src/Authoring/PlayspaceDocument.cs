@@ -146,7 +146,7 @@ public sealed class PlayspaceDocument
             // at X 37 at most.
             if (o.WidthFeet < 1 || o.HeightFeet < 1 || o.WidthFeet > 256 ||
                 o.HeightFeet > 256 || o.X < 0 || o.Y < 0 ||
-                o.X + o.WidthFeet > WidthFeet || o.Y + o.HeightFeet > HeightFeet)
+                (long)o.X + o.WidthFeet > WidthFeet || (long)o.Y + o.HeightFeet > HeightFeet)
                 throw new ArgumentException("Object " + o.Name + " leaves the board or has an invalid size.");
             o.Artwork.Validate(); Check(o.Artwork.AssetId);
         }

@@ -143,7 +143,7 @@ namespace DalsaRen.Application.Characters
     public sealed class CharacterLibrary
     {
         readonly string _root;
-        public CharacterLibrary(string root){_root=Path.GetFullPath(root);Directory.CreateDirectory(_root);}
+        public CharacterLibrary(string root){_root=Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));Directory.CreateDirectory(_root);}
         /// <summary>
         /// Sorted so the listing order stays stable between calls.
         /// </summary>
@@ -161,10 +161,10 @@ namespace DalsaRen.Application.Characters
         }
         public bool Delete(string characterId)
         {
-            if(string.IsNullOrWhiteSpace(characterId)||characterId.Length>128||!Regex.IsMatch(characterId,"^[a-zA-Z0-9_.-]+$"))throw new ArgumentException("Invalid character ID.");
+            if(string.IsNullOrWhiteSpace(characterId)||characterId.Length>128||!Regex.IsMatch(characterId,"^[a-zA-Z0-9_.-]+\\z"))throw new ArgumentException("Invalid character ID.");
             string path=Path.GetFullPath(Path.Combine(_root,characterId+".rileycharacter"));
             // The resolved path must sit directly in the library root. _root is already a full
-            // path, so the two compare like for like.
+            // path with no trailing separator, so the two compare like for like.
             if(!string.Equals(Path.GetDirectoryName(path),_root,StringComparison.OrdinalIgnoreCase))throw new ArgumentException("Character must belong to this library.");
             if(!File.Exists(path))return false;File.Delete(path);return true;
         }

@@ -65,6 +65,6 @@ namespace DalsaRen.Application.Commands
         /// <summary>
         /// Allows 1 to 128 characters from ASCII letters, digits, underscore, dot and hyphen only.
         /// </summary>
-        public static void RequireId(string id) { Require(!string.IsNullOrWhiteSpace(id) && id.Length <= 128 && Regex.IsMatch(id, "^[a-zA-Z0-9_.-]+$"), "invalid_id", "IDs must contain 1..128 letters, digits, underscores, dots or hyphens."); }
+        public static void RequireId(string id) { Require(!string.IsNullOrWhiteSpace(id) && id.Length <= 128 && Regex.IsMatch(id, "^[a-zA-Z0-9_.-]+\\z"), "invalid_id", "IDs must contain 1..128 letters, digits, underscores, dots or hyphens."); }
     }
 }

@@ -32,7 +32,7 @@ namespace DalsaRen.Core.Spatial {
         /// </summary>
         public SpatialProfile Copy()=>(SpatialProfile)MemberwiseClone();
         public void Validate(){
-            if(string.IsNullOrWhiteSpace(Id)||!Regex.IsMatch(Id,"^[a-zA-Z0-9_.-]+$")) throw new ArgumentException("Spatial profile requires a stable ID.");
+            if(string.IsNullOrWhiteSpace(Id)||!Regex.IsMatch(Id,"^[a-zA-Z0-9_.-]+\\z")) throw new ArgumentException("Spatial profile requires a stable ID.");
             // The discard forces a parse so that a bad Size fails validation here.
             _=Footprint;
             foreach(double d in new[]{StrideFeet,StepFeet,ReachFloorFeet,ReachCeilingFeet,DeadZoneFeet})
