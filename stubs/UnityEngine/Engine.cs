@@ -129,7 +129,7 @@ namespace UnityEngine
     public static class Application
     {
         /// <summary>Setter is stand-in only; default: a "DalsaRen" folder under the user's local application data.</summary>
-        public static string persistentDataPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalsaRen");
+        public static string persistentDataPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DalsaRen");
     }
 
     /// <summary>Writes to standard error, so the host's standard output stays readable.</summary>

@@ -22,7 +22,8 @@ namespace DalsaRen.Core.Spatial {
             var f=body.Profile.Footprint; var h=f.WidthFeet/2.0; var center=Anchor(body); var radians=Normalize(body.FacingDegrees)*Math.PI/180.0;
             double c=Math.Cos(radians),s=Math.Sin(radians);
             // Local x is the torso-perpendicular centered extent; local y is the centered
-            // facing extent for Long. Compass degrees increase clockwise, with 0/North at Y-.
+            // facing extent for Long, trailing behind on local Y-. Compass degrees increase
+            // clockwise, with 0/North at Y+ and 90 at X+, as Arc and the token views take them.
             var local=new[]{new PlanePoint(-h,h-f.LengthFeet),new PlanePoint(h,h-f.LengthFeet),new PlanePoint(h,h),new PlanePoint(-h,h)};
             // At facing 0 the corners are the centre plus the local offsets. A 4L9 at (0,0) spans
             // (0,-5) to (4,4), reaching 5 feet past its anchor square on the Y- side.
