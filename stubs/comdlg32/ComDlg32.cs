@@ -1,5 +1,5 @@
 // Stand-in for comdlg32.dll, the Windows common open/save dialog (GetOpenFileName / GetSaveFileName).
-// Compiled into DalsaRen.Tabletop on systems other than Windows in place of src/Authoring/ComDlg32.cs:
+// Compiled into DalsaRen.Tabletop on systems other than Windows in place of src/DalsaRen.Tabletop/Authoring/ComDlg32.cs:
 // it asks for the path on the console; an empty line cancels.
 using System;
 using System.IO;
