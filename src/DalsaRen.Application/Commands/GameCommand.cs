@@ -1,8 +1,0 @@
-using DalsaRen.Application.State;
-
-namespace DalsaRen.Application.Commands;
-
-public interface IGameCommand
-{
-    void Apply(CommandContext context);
-}
