@@ -124,7 +124,7 @@ namespace DalsaRen.Core.Characters
                 var view = new AttributeView { Id = id, BaseRank = attributes[id], BaseSides = ladder[baseIndex].Sides, Broken = effectiveIndex < 0 };
                 view.EffectiveRank = effectiveIndex < 0 ? null : ladder[effectiveIndex].Id;
                 view.EffectiveSides = effectiveIndex < 0 ? 2 : ladder[effectiveIndex].Sides;
-                view.Defense = effectiveIndex < 0 ? null : (int?)rules.Defense(view.EffectiveRank, 0);
+                view.Defense = effectiveIndex < 0 ? null : rules.Defense(view.EffectiveRank, 0);
                 view.Explanation = effectiveIndex < 0 ? "d2 / Broken: Defense awaits GM ruling" :
                     rules.DefenseBase + " base + " + ladder[effectiveIndex].DefenseStep + " attribute; no passive shield bonus";
                 result.Attributes.Add(view);
@@ -159,7 +159,7 @@ namespace DalsaRen.Core.Characters
                 // IsDefined rejects rank values outside 1..3, such as 0 from deserialized data;
                 // those ranks were counted under no rank above.
                 if (string.IsNullOrWhiteSpace(t.Id) || string.IsNullOrWhiteSpace(t.Subject) || t.Subject.Length > 500 ||
-                    directions == null || !System.Linq.Enumerable.Contains(directions, t.Direction) ||
+                    directions == null || !directions.Contains(t.Direction) ||
                     !System.Enum.IsDefined(typeof(SoulRank), t.Rank)) throw new System.ArgumentException("Complete each Tether's kind, subject, direction and rank.");
             }
         }

@@ -25,7 +25,7 @@ namespace DalsaRen.Core.Resolution {
             for(int a=1;a<=rules.GetDie(attributeRank).Sides;a++) for(int s=1;s<=rules.GetDie(skillRank).Sides;s++){
                 var r=CheckResolver.Resolve(rules,attributeRank,skillRank,a,s,difficulty,mods);tiers[r.Tier]++;
                 // The key is tier number, boons and banes, such as "2:1:0".
-                string selector=$"{(int)r.Tier}:{r.Boons}:{r.Banes}";joint[selector]=joint.TryGetValue(selector,out var n)?n+1:1;total++;
+                string key=$"{(int)r.Tier}:{r.Boons}:{r.Banes}";joint[key]=joint.TryGetValue(key,out var n)?n+1:1;total++;
             }
             return new ProbabilityDistribution{Outcomes=total,TierCounts=new ReadOnlyDictionary<OutcomeTier,int>(tiers),JointCounts=new ReadOnlyDictionary<string,int>(joint)};
         }

@@ -81,7 +81,7 @@ namespace DalsaRen.Core.Spatial {
             // Rear.
             var a=Anchor(observer);var b=Anchor(target);double bearing=Normalize(Math.Atan2(b.X-a.X,b.Y-a.Y)*180.0/Math.PI-observer.FacingDegrees);
             // Front spans 270..90 crossing 0, Rear spans 135..225 crossing 180; the flanks fill 90..135 and 225..270.
-            if(bearing<=90.00000001||bearing>=269.99999999) return FacingArc.Front;if(bearing>=134.99999999&&bearing<=225.00000001) return FacingArc.Rear;return bearing<180?FacingArc.RightFlank:FacingArc.LeftFlank;
+            if(bearing<=90+Epsilon||bearing>=270-Epsilon) return FacingArc.Front;if(bearing>=135-Epsilon&&bearing<=225+Epsilon) return FacingArc.Rear;return bearing<180?FacingArc.RightFlank:FacingArc.LeftFlank;
         }
     }
 }
