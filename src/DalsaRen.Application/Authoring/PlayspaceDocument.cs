@@ -178,16 +178,16 @@ public sealed class PlayspaceDocument
         // The set starts with the scenery and takes each token's cells after it passes. Later
         // tokens in list order are therefore checked against earlier ones, and the later token of
         // an overlapping pair is the one reported.
-        HashSet<DalsaRen.Core.Spatial.GridPoint> staticBlockers =
+        HashSet<DalsaRen.Core.Spatial.GridPoint> blocked =
             new(board.Obstacles);
         foreach (var e in Entities)
         {
             HashSet<DalsaRen.Core.Spatial.GridPoint>
                 cells = DalsaRen.Core.Spatial.SpatialGeometry.OccupiedCells(e.Spatial);
             string error = DalsaRen.Core.Spatial.MovementValidator.CheckCells(
-                board, staticBlockers, cells);
+                board, blocked, cells);
             if (error != null) throw new ArgumentException(e.Id + ": " + error);
-            staticBlockers.UnionWith(cells);
+            blocked.UnionWith(cells);
         }
     }
 }

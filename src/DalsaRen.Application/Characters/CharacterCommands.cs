@@ -195,7 +195,7 @@ namespace DalsaRen.Application.Characters {
             // The Tether must sit exactly one rank below the Passion: a Major Passion yields a
             // Minor Tether, a Defining one yields a Major Tether.
             if (passion == null || passion.Rank == SoulRank.Minor || _tether == null
-             || (int)_tether.Rank != (int)passion.Rank - 1
+             || _tether.Rank != passion.Rank - 1
              || c.Willpower < c.Catalog.Value("tether_transition_wp_cost"))
                 throw new ArgumentException("Integration needs Major/Defining Passion, a Tether one rank lower and the configured WP cost.");
             // The Passion is kept while the earned Tether is recorded; expiry remains a GM approval.

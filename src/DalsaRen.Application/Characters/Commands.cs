@@ -4,7 +4,6 @@ using DalsaRen.Application.State;
 using DalsaRen.Core.Characters;
 using DalsaRen.Core.Configuration;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -111,13 +110,13 @@ namespace DalsaRen.Application.Characters
         {
             context.RequireGameMaster();CharacterOperations.Reason(_reason);var entity=CharacterOperations.Require(context,_id);var d=entity.Character;CharacterRules.ValidateTethers(_tethers,d.Catalog);
             // Compares the whole tether list in order, so reordering alone counts as a change.
-            bool descriptors=string.Join("|",d.Tethers.Select(t=>t.Id+":"+t.Kind+":"+t.Subject+":"+t.Direction+":"+t.Rank))!=string.Join("|",_tethers.Select(t=>t.Id+":"+t.Kind+":"+t.Subject+":"+t.Direction+":"+t.Rank));
+            bool descriptorsChanged=string.Join("|",d.Tethers.Select(t=>t.Id+":"+t.Kind+":"+t.Subject+":"+t.Direction+":"+t.Rank))!=string.Join("|",_tethers.Select(t=>t.Id+":"+t.Kind+":"+t.Subject+":"+t.Direction+":"+t.Rank));
             // Only Defining-ranked tethers are compared here, and only by Id, Subject and Direction.
-            bool heart=string.Join("|",d.Tethers.Where(t=>t.Rank==SoulRank.Defining).Select(t=>t.Id+":"+t.Subject+":"+t.Direction))!=string.Join("|",_tethers.Where(t=>t.Rank==SoulRank.Defining).Select(t=>t.Id+":"+t.Subject+":"+t.Direction));
+            bool definingChanged=string.Join("|",d.Tethers.Where(t=>t.Rank==SoulRank.Defining).Select(t=>t.Id+":"+t.Subject+":"+t.Direction))!=string.Join("|",_tethers.Where(t=>t.Rank==SoulRank.Defining).Select(t=>t.Id+":"+t.Subject+":"+t.Direction));
             d.Tethers=PlayspaceCodec.Copy(_tethers);d.Passions=PlayspaceCodec.Copy(_passions);d.Journal.Add((_calibration?"Calibration: ":"GM soul adjudication: ")+_reason);
             // A calibration never queues a ruling. Otherwise a ruling is queued only when some
             // descriptor changed, and it also asks for the XP review when a Defining tether changed.
-            if(!_calibration&&descriptors)d.PendingAdjudications.Add("Soul transition: confirm applicable WP cost"+(heart?" and Character-Defining Moment XP":"")+" / "+_reason);
+            if(!_calibration&&descriptorsChanged)d.PendingAdjudications.Add("Soul transition: confirm applicable WP cost"+(definingChanged?" and Character-Defining Moment XP":"")+" / "+_reason);
             CharacterOperations.ValidateAndProject(context,entity);context.Emit("soul_adjudicated",_id+"; calibration="+_calibration+"; "+_reason);
         }
     }

@@ -90,17 +90,17 @@ namespace DalsaRen.Application.Characters
         {
             if (!entity.Attributes.ContainsKey(attribute)) throw new ArgumentException("Unknown attribute.");
             // An attribute with no strain entry counts as 0.
-            int before; before = entity.Character.Strain.TryGetValue(attribute, out before) ? before : 0; // Core Rules: Broken
+            var before = entity.Character.Strain.TryGetValue(attribute, out var strain) ? strain : 0; // Core Rules: Broken
             var ladder = CharacterRules.Ladder(rules);
             // The floor is the ladder index of the attribute's die plus one, so index 2 gives a
             // floor of 3. A die missing from the ladder gives 0, and then no strain can be added.
             var brokenFloor = Array.FindIndex(ladder, d => d.Id == entity.Attributes[attribute]) + 1;
             // The strain total must stay within 0 to the Broken floor, inclusive.
-            int closed = checked(before + delta); if (closed < 0 || closed > brokenFloor) throw new ArgumentException("Strain cannot pass the Broken floor or fall below zero; GM adjudication is required.");
-            entity.Character.Strain[attribute] = closed;
+            int after = checked(before + delta); if (after < 0 || after > brokenFloor) throw new ArgumentException("Strain cannot pass the Broken floor or fall below zero; GM adjudication is required.");
+            entity.Character.Strain[attribute] = after;
             // The note is added only on first reaching the floor, so staying there adds no
             // duplicates. Might and finesse give Injury, and any other attribute gives Trauma.
-            if (closed == brokenFloor && before < brokenFloor) entity.Character.PendingAdjudications.Add(attribute + " Broken: " + ((attribute == "might" || attribute == "finesse") ? "Injury" : "Trauma") + " outcome and action restrictions require GM ruling."); // Core Rules: Broken
+            if (after == brokenFloor && before < brokenFloor) entity.Character.PendingAdjudications.Add(attribute + " Broken: " + ((attribute == "might" || attribute == "finesse") ? "Injury" : "Trauma") + " outcome and action restrictions require GM ruling."); // Core Rules: Broken
         }
     }
 }

@@ -14,9 +14,7 @@ namespace DalsaRen.Application.Commands
         {
             // The board is copied at construction, so the caller's later edits do not reach the
             // command. A null board throws.
-            var copy = board == null ? null : board.Copy();
-            if (copy == null) throw new ArgumentNullException("board");
-            _board = copy;
+            _board = board?.Copy() ?? throw new ArgumentNullException(nameof(board));
         }
 
         public void Apply(CommandContext context)
