@@ -10,7 +10,6 @@ using DalsaRen.Core.Spatial;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
-using Authored = DalsaRen.Application.Authoring;
 
 namespace DalsaRen.Tabletop
 {

@@ -141,7 +141,6 @@ public sealed class CharacterBuilder : MonoBehaviour {
   // Rule violations arrive as ArgumentException, whose message is shown and which disables Commit;
   // other exceptions propagate.
   try{UpdateStartingResources();CharacterRules.Validate(_draft.Character,_draft.Attributes,_draft.Skills,_app.Rules,true);
-   var derived=CharacterRules.Derive(_draft.Character,_draft.Attributes,_app.Rules);
    Validation.text=_stage==6?"Ready to create and save.":"Choices valid. Continue when ready.";Commit.interactable=true;
   }catch(ArgumentException ex){Validation.text=ex.Message;Commit.interactable=false;}
   if(_stage==2||_stage==3){

@@ -40,7 +40,7 @@ namespace DalsaRen.UI.Characters
         readonly int[] _quiz = new int[10];
         string _quizSession = ""; bool _details = false; bool _sessionReview = false; bool _levelUp;
         string _levelAttribute = "might", _levelSkill = "medicine", _feat, _other;
-        bool _manage = false;
+        bool _adjusting = false;
         int _award = 25;
         static readonly string[] QuizPrompts = new[] { "Participation — actively participated in this session?", "Exploration — entered an unfamiliar or hidden location?", "Combat — survived meaningful opposition (1), or a lethal clash (2)?", "Diplomacy — achieved an objective through peaceful parley?", "Identity — took Strain opposing a Tether or used aligned Effort?", "Social — manipulated a Passion, or had one manipulated?", "Heroism — risked something precious to protect another?", "Legend — encountered a mythic element for the first time? (setting-neutral wording)", "Growth — learned an important truth? Explain in GM context.", "Impact — caused a lasting change to a place, faction or social situation?" };
         static readonly string[] Names = new[] { "Overview", "Actions", "Skills", "Equipment", "Soul", "Advancement" };
@@ -105,18 +105,17 @@ namespace DalsaRen.UI.Characters
             if (_tab == 0)
             {
                 Row(character.Name + " / " + character.Catalog.Get(character.AncestryId).Name + " / " + character.Catalog.Get(character.ClassId).Name);
-                Row("Resource management").Bind("Current resources and effective attributes. Adjustments require GM approval.", null, null, null, 0, null, _manage ? "Done adjusting" : "Adjust resources", () => { _manage = !_manage; Render(); }, null, null);
-                foreach (var pair in new[] { "hp", "wp", "recovery" })
+                Row("Resource management").Bind("Current resources and effective attributes. Adjustments require GM approval.", null, null, null, 0, null, _adjusting ? "Done adjusting" : "Adjust resources", () => { _adjusting = !_adjusting; Render(); }, null, null);
+                foreach (var id in new[] { "hp", "wp", "recovery" })
                 {
-                    var id = pair;
                     // Any id other than hp or wp reads Recoveries.
                     var value = id == "hp" ? character.Hp : id == "wp" ? character.Willpower : character.Recoveries;
-                    // The adjust labels are passed only while _manage is on.
-                    Row(id).Bind(id.ToUpperInvariant() + " " + value + (id == "hp" ? " / " + view.MaximumHp : id == "wp" ? " / base " + view.BaseWillpower + " / cap " + character.Catalog.Value("wp_cap") : " / GM-adjudicated capacity"), null, null, null, 0, null, _manage ? "−1 (GM)" : null, () => Act(() => new AdjustCharacterResourceCommand(entity.Id, id, -1, _app.Reason.text)), _manage ? "+1 (GM)" : null, () => Act(() => new AdjustCharacterResourceCommand(entity.Id, id, 1, _app.Reason.text)));
+                    // The adjust labels are passed only while _adjusting is on.
+                    Row(id).Bind(id.ToUpperInvariant() + " " + value + (id == "hp" ? " / " + view.MaximumHp : id == "wp" ? " / base " + view.BaseWillpower + " / cap " + character.Catalog.Value("wp_cap") : " / GM-adjudicated capacity"), null, null, null, 0, null, _adjusting ? "−1 (GM)" : null, () => Act(() => new AdjustCharacterResourceCommand(entity.Id, id, -1, _app.Reason.text)), _adjusting ? "+1 (GM)" : null, () => Act(() => new AdjustCharacterResourceCommand(entity.Id, id, 1, _app.Reason.text)));
                 }
                 foreach (var attr in view.Attributes)
                 {
-                    Row(attr.Id).Bind(attr.Id + " / base d" + attr.BaseSides + " → effective d" + attr.EffectiveSides + " / Defense " + (attr.Defense?.ToString() ?? "GM ruling"), null, null, null, 0, null, _manage ? "Strain +1" : null, () => Act(() => new CharacterStrainCommand(entity.Id, attr.Id, 1, _app.Reason.text)), _manage ? "Recover 1" : null, () => Act(() => new CharacterStrainCommand(entity.Id, attr.Id, -1, _app.Reason.text)));
+                    Row(attr.Id).Bind(attr.Id + " / base d" + attr.BaseSides + " → effective d" + attr.EffectiveSides + " / Defense " + (attr.Defense?.ToString() ?? "GM ruling"), null, null, null, 0, null, _adjusting ? "Strain +1" : null, () => Act(() => new CharacterStrainCommand(entity.Id, attr.Id, 1, _app.Reason.text)), _adjusting ? "Recover 1" : null, () => Act(() => new CharacterStrainCommand(entity.Id, attr.Id, -1, _app.Reason.text)));
                 }
                 Row("Rest").Bind("Long rest resets WP to base and clears Strain. Injury/Trauma rulings remain.", null, null, null, 0, null, "Long rest (GM)", () => Act(() => new CharacterRestCommand(entity.Id, true)), null, null);
                 Row("Movement " + view.SpeedFeet + " ft / STEP " + view.StepFeet + " ft / " + view.Size + " / reach " + view.ReachFloorFeet + "–" + view.ReachCeilingFeet + " ft");

@@ -153,13 +153,13 @@ namespace DalsaRen.UI.Characters
             LibraryEmpty.text = _entries.Count == 0
                 ? "Your character library is empty.\nCreate a character or import a .rileycharacter file to begin."
                 : "No characters match your search.";
-            var column2 = 0;
+            var cardColumn = 0;
             foreach (var doc in visible)
             {
                 var c = doc.Entity.Character; var key = Key(doc);
                 // Cards are dealt round-robin across the columns. With three columns, cards 0, 3
                 // and 6 land in the first one. At least one column is required.
-                var card = Instantiate(LibraryCard, LibraryColumns[column2++ % LibraryColumns.Length]);
+                var card = Instantiate(LibraryCard, LibraryColumns[cardColumn++ % LibraryColumns.Length]);
                 // Clicking a card rebuilds every card so that the highlight moves.
                 card.Bind(c.Name, c.Catalog.Get(c.AncestryId).Name + " · " + c.Catalog.Get(c.ClassId).Name + "\nLevel " + c.Level, doc.IsDraft ? "Draft" : "Character", key == _libraryId, () => { _libraryId = key; RenderCards(); });
             }

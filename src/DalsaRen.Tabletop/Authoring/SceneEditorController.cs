@@ -156,7 +156,7 @@ namespace DalsaRen.Tabletop.Authoring
             // With Lock Aspect on, a changed width wins and the height follows the stored ratio; a
             // changed height is used only when the width is unchanged. For a 40×30 ft image,
             // typing width 60 gives height 45. The 1e-8 tolerance ignores text round-trip noise.
-            var background = document.Layout.Background; double width = Number("imageWidth"), height = Number("imageHeight"); if (_hud.LockAspect.isOn) { double ratio = background.WidthFeet / background.HeightFeet; if (Math.Abs(width - background.WidthFeet) > 0.00000001) height = width / ratio; else if (Math.Abs(height - background.HeightFeet) > 0.00000001) width = height * ratio; }
+            var background = document.Layout.Background; double width = Number("imageWidth"), height = Number("imageHeight"); if (_hud.LockAspect.isOn) { double ratio = background.WidthFeet / background.HeightFeet; if (Math.Abs(width - background.WidthFeet) > SpatialGeometry.Epsilon) height = width / ratio; else if (Math.Abs(height - background.HeightFeet) > SpatialGeometry.Epsilon) width = height * ratio; }
             background.WidthFeet = width; background.HeightFeet = height; background.OffsetX = Number("offsetX"); background.OffsetY = Number("offsetY"); background.LockAspect = _hud.LockAspect.isOn;
             var backgroundAsset = document.Assets.FirstOrDefault(a => a.Id == background.AssetId);
             // Pixels per foot is compared with the value recomputed from the current draft, not
@@ -191,7 +191,7 @@ namespace DalsaRen.Tabletop.Authoring
                 if (token != null) { Set("objectName", token.Id); Set("x", token.Spatial.Position.X); Set("y", token.Spatial.Position.Y); Set("z", token.Spatial.Position.Z); Set("facing", token.Spatial.FacingDegrees); Set("size", token.Spatial.Profile.Size); Set("objectWidth", 1); Set("objectHeight", 1); artwork = d.Layout.TokenArtwork[token.Id]; _hud.ObjectBlocking.SetIsOnWithoutNotify(true); }
                 else { var obj = d.Layout.Objects.FirstOrDefault(o => "object:" + o.Id == _selectedId); if (obj != null) { Set("objectName", obj.Name); Set("x", obj.X); Set("y", obj.Y); Set("z", 0); Set("facing", 0); Set("size", "2"); Set("objectWidth", obj.WidthFeet); Set("objectHeight", obj.HeightFeet); _hud.ObjectBlocking.SetIsOnWithoutNotify(obj.Blocking); artwork = obj.Artwork; } }
                 if (artwork != null) { Set("scaleX", artwork.ScaleX); Set("scaleY", artwork.ScaleY); Set("artX", artwork.OffsetX); Set("artY", artwork.OffsetY); Set("artRotation", artwork.RotationDegrees); }
-                bool token2 = token != null; foreach (var key in new[] { "z", "facing", "size" }) _hud.Field(key).interactable = token2; foreach (var key in new[] { "objectName", "objectWidth", "objectHeight" }) _hud.Field(key).interactable = !token2; _hud.ObjectBlocking.interactable = !token2;
+                bool isToken = token != null; foreach (var key in new[] { "z", "facing", "size" }) _hud.Field(key).interactable = isToken; foreach (var key in new[] { "objectName", "objectWidth", "objectHeight" }) _hud.Field(key).interactable = !isToken; _hud.ObjectBlocking.interactable = !isToken;
             }
             // The form now matches the document, so it is no longer dirty.
             _binding = false; _formDirty = false; _hud.Mode.text = IsTestPlay ? "TEST PLAY / changes here do not overwrite the draft" : "SCENE EDITOR / " + Document.Name; _hud.BackToEdit.interactable = IsTestPlay; _hud.TestPlay.interactable = !IsTestPlay;
